@@ -34,7 +34,7 @@ internal sealed class DebugTools : MonoBehaviour
             : local;
         // Spawns 4 units in front of the player, and the +180 turns it to face them.
         var pos = local.transform.position + local.transform.forward * 4f;
-        if (HostServices.Instance.SpawnMasked(pos, local.transform.eulerAngles.y + 180f, target) != null)
+        if (HostServices.Instance.SpawnMasked(pos, local.transform.eulerAngles.y + 180f, target, false) != null)
             Plugin.Log.LogInfo("Spawned a Masked copying " + target.playerUsername);
     }
 

@@ -23,14 +23,14 @@ namespace PlayerMimics
                 CoverBlown = false;
                 SetBehaviour(Behaviour.BlendIn, null);
                 AddEvent($"You killed {victim.playerUsername} with nobody else watching. Your cover is intact: act normal. " +
-                         $"If anyone asks where {victim.playerUsername} is, you don't know.", speak: true);
+                         $"If anyone asks where {victim.playerUsername} is, you don't know.", decideNow: true);
             }
             else
             {
                 // Each witness gets a full 1.0 of suspicion.
                 foreach (var w in attackWitnesses) AddSuspicion(w, 1.0f);
                 AddEvent($"You killed {victim.playerUsername}. " +
-                         $"{string.Join(", ", System.Linq.Enumerable.Select(attackWitnesses, w => w.playerUsername))} saw it.", speak: true);
+                         $"{string.Join(", ", System.Linq.Enumerable.Select(attackWitnesses, w => w.playerUsername))} saw it.", decideNow: true);
             }
             Plugin.Log.LogInfo($"{Copied.playerUsername}'s Masked killed {victim.playerUsername}; " +
                 $"{(CoverBlown ? "seen by " + string.Join(", ", System.Linq.Enumerable.Select(attackWitnesses, w => w.playerUsername)) : "nobody saw it")}");
@@ -98,17 +98,17 @@ namespace PlayerMimics
                     {
                         string text = SignText(p);
                         AddEvent($"{p.playerUsername} is holding up a sign at you" + (text.Length > 0 ? $" that says \"{text}\"" : ""),
-                                 key: $"sign{p.playerClientId}", 8f, speak: true);
+                                 cooldownKey: $"sign{p.playerClientId}", 8f, decideNow: true);
                         // This is 0.75 per second of sign holding. Two seconds of it add 1.5,
                         // which is more than any other cue here.
                         AddSuspicion(p, 0.15f * dt * 5f);
                     }
                     else if (btn > 0 && btn < BetterEmotesCompat.EmoteNames.Length)
-                        AddEvent($"{p.playerUsername} is doing the {BetterEmotesCompat.EmoteNames[btn]} emote near you", key: $"emote{p.playerClientId}", 20f, speak: false);
+                        AddEvent($"{p.playerUsername} is doing the {BetterEmotesCompat.EmoteNames[btn]} emote near you", cooldownKey: $"emote{p.playerClientId}", 20f, decideNow: false);
                     else
                     {
                         string other = TooManyEmotesCompat.PlayerEmote(p);
-                        if (other != null) AddEvent($"{p.playerUsername} is doing the {other} emote near you", key: $"emote{p.playerClientId}", 20f, speak: false);
+                        if (other != null) AddEvent($"{p.playerUsername} is doing the {other} emote near you", cooldownKey: $"emote{p.playerClientId}", 20f, decideNow: false);
                     }
                 }
                 // Being looked at from mid range slowly raises suspicion.
@@ -135,7 +135,7 @@ namespace PlayerMimics
                     // climbing. The event key only limits the message to once per 20 s.
                     AddSuspicion(p, 0.5f);
                     AddEvent($"{p.playerUsername} can see you AND the real {Copied.playerUsername} at the same time!",
-                             key: "seenwithreal" + p.playerClientId, 20f, speak: true);
+                             cooldownKey: "seenwithreal" + p.playerClientId, 20f, decideNow: true);
                 }
             }
 
@@ -153,7 +153,7 @@ namespace PlayerMimics
                     if (!IsAudience(p) || !SeesMe(p, 30f, 50f) || !Sees(p, other.Head, 30f, 50f)) continue;
                     AddSuspicion(p, 0.4f);
                     AddEvent($"{p.playerUsername} can see you AND another {Copied.playerUsername} at the same time! Get away from the other one.",
-                             key: "seenwithtwin" + p.playerClientId, 20f, speak: true);
+                             cooldownKey: "seenwithtwin" + p.playerClientId, 20f, decideNow: true);
                 }
             }
 
@@ -167,7 +167,7 @@ namespace PlayerMimics
                     // The flag is cleared first so the reassurance fires for only one meeting.
                     reassureOnContact = false;
                     AddEvent($"You just found {friend.playerUsername} again after getting separated " +
-                             "(the real you died alone earlier; never say so).", speak: true);
+                             "(the real you died alone earlier; never say so).", decideNow: true);
                     MustTalk("you just found the crew again: say something casual, like you got lost", 15f);
                 }
             }

@@ -141,7 +141,7 @@ namespace PlayerMimics
             PushOverlay();
         }
 
-        internal void SetBehaviour(Behaviour b, PlayerControllerB target, float duration)
+        internal void SetBehaviour(Behaviour b, PlayerControllerB target = null, float duration = 0f)
         {
             Behaviour previous = Current;
             ClearTask();                                        // a new behaviour ends any running errand
@@ -303,7 +303,7 @@ namespace PlayerMimics
             // truth.
             knowsTruth.Add(id); suspicion[id] = 1f;
             Plugin.Log.LogInfo(Copied.playerUsername + "'s Masked: " + p.playerUsername + " found it out (" + how + ")");
-            AddEvent(p.playerUsername + " figured out what you are: they " + how + ". Pretending is pointless now.", secret: true);
+            AddEvent(p.playerUsername + " figured out what you are: they " + how + ". Pretending is pointless now.");
         }
 
         private void HuntIfFoundOut()

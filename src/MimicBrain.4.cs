@@ -353,7 +353,7 @@ internal sealed partial class MimicBrain : MonoBehaviour
         {
             allowed.Add("drop");
             // Switching is offered when something else is carried and both hands aren't taken.
-            if (Inventory.Items.Any(x => x.slot != Inventory.Current) && !Inventory.HandsFull)
+            if (Inventory.Items.Any(x => x.Slot != Inventory.Current) && !Inventory.HandsFull)
                 allowed.Add("hold");
         }
         if (DoorsHere().Any()) allowed.Add(((EnemyAI)Masked).isOutside ? "go_inside" : "go_outside");
@@ -399,7 +399,7 @@ internal sealed partial class MimicBrain : MonoBehaviour
         // name match.
         if (int.TryParse(r.Replace("slot", "").Trim(), out var n) && n is >= 1 and <= 4)
             return MimicInventory.Live(Inventory.Slots[n - 1]);
-        return Inventory.Items.Select(x => x.item).FirstOrDefault(i => NameMatches(i, r));
+        return Inventory.Items.Select(x => x.Item).FirstOrDefault(i => NameMatches(i, r));
     }
 
     /// <summary>Runs an action the model asked for. False means it was refused and must not count as done.</summary>

@@ -6,7 +6,6 @@ using Unity.Collections;
 using UnityEngine;
 using UnityEngine.AI;
 using GameNetcodeStuff;
-using PlayerMimics.Patches;
 
 namespace PlayerMimics {
     /// <summary>

@@ -17,6 +17,9 @@ internal sealed partial class MimicBrain : MonoBehaviour
 {
     static int pendingRequests;
 
+    // What the Masked is doing. Nested here so it wins over UnityEngine.Behaviour inside the brain.
+    internal enum Behaviour { BlendIn, Follow, Stare, Wander, Lure, Attack, Flee, Emote, PickUp, Drop, Entrance, GoToShip, Idle, Stay, Hunt, Snipe, Rescue, Triage }
+
     internal MaskedPlayerEnemy Masked = null!;
     internal MimicDisguise Disguise = null!;
     internal Behaviour Current;
@@ -382,7 +385,7 @@ internal sealed partial class MimicBrain : MonoBehaviour
 
     bool reassureOnContact;
 
-    (bool, string) TalkPolicy()
+    (bool talk, string why) TalkPolicy()
     {
         // Spacing and the audience check come first, so even a pending reply waits for both. A
         // reply stays valid for 15 s.
@@ -472,7 +475,7 @@ internal sealed partial class MimicBrain : MonoBehaviour
         if (Cfg.NoAttack.Value) { AddSuspicion(by, 0.6f); return; }
         FoundOut(by, "hit you");
         // A running task is closed before switching, so its state isn't left behind.
-        if (IsTask(Current)) FinishTask(giveUp: TaskGaveUp());
+        if (IsTask(Current)) FinishTask(evt: TaskGaveUp());
         SetBehaviour(Behaviour.Attack, by, 20f);
         PushOverlay();
     }

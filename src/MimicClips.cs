@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using GameNetcodeStuff;
 using UnityEngine;
-using VoiceCore;
 
 namespace PlayerMimics
 {

@@ -1,6 +1,5 @@
 using System;
 using GameNetcodeStuff;
-using PlayerMimics.AI;
 using Unity.Netcode;
 using UnityEngine;
 
