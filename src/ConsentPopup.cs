@@ -15,9 +15,9 @@ internal sealed class ConsentPopup : MonoBehaviour
 {
     GUIStyle style;
 
-    // Short things a player said are played back as they were when the host wants voices without
-    // the AI to clone them.
-    static bool HostReplays => ModNetwork.HostWantsVoice && !ModNetwork.HostAiOnline;
+    // A host that wants voices may play short things a player said back as they were (random
+    // clips whenever its AI is not in use); its status doesn't say more.
+    static bool HostReplays => ModNetwork.HostWantsVoice;
 
     void Update()
     {

@@ -28,7 +28,8 @@ internal sealed class MimicVoice : MonoBehaviour
 
     void Awake()
     {
-        var mouth = new GameObject("MimicVoice");
+        // Named after the copy, so the speaker says whose voice it is.
+        var mouth = new GameObject((GetComponent<MimicDisguise>()?.Name ?? name) + "'s Masked voice");
         mouth.transform.SetParent(transform, false);
         mouth.transform.localPosition = Vector3.up * 1.6f;
         source = mouth.AddComponent<AudioSource>();
