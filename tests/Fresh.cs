@@ -28,7 +28,7 @@ sealed class Fresh : AssemblyLoadContext
     internal static bool Elsewhere([CallerMemberName] string test = "")
     {
         var type = new StackFrame(1).GetMethod()!.DeclaringType!;
-        if (GetLoadContext(type.Assembly) is Fresh) return false;
+        if (GetLoadContext(type.Assembly) != Default) return false;
         var copy = new Fresh().LoadFromAssemblyName(new AssemblyName("Tests")).GetType(type.FullName!)!;
         try { copy.GetMethod(test)!.Invoke(Activator.CreateInstance(copy), null); }
         catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException!).Throw(); }
