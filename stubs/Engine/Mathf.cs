@@ -82,7 +82,8 @@ public static class Mathf
 
 public static class Random
 {
-    static readonly System.Random rng = new();
+    // Seeded the same on every start, so a run can be repeated.
+    static readonly System.Random rng = new(1);
 
     public static float value => (float)rng.NextDouble();
     public static float Range(float min, float max) => min + (float)rng.NextDouble() * (max - min);
