@@ -50,7 +50,7 @@ internal sealed partial class MimicBrain : MonoBehaviour
 
         Behaviour next = then ?? resumeBehaviour;
         bool needsTarget = next is Behaviour.BlendIn or Behaviour.Snipe or Behaviour.Hunt or Behaviour.Follow;
-        GameNetcodeStuff.PlayerControllerB? t = needsTarget ? resumeTarget : null;
+        GameNetcodeStuff.PlayerControllerB? t = resumeTarget;
         if (t != null && (t.isPlayerDead || !t.isPlayerControlled))
             t = null;
         // Attack is resumed only if an attack is still possible, and a task never chains into

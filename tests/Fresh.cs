@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using System.Runtime.Loader;
+using HarmonyLib;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -16,6 +17,18 @@ namespace Tests;
 sealed class Fresh : AssemblyLoadContext
 {
     static readonly string[] Own = { "Engine", "BepInEx", "Game", "Coroner", "Emotes", "PlayerMimics", "Example", "Tests" };
+
+    static Fresh current;
+    static bool looksHere;
+
+    // Finding a type by name (AccessTools.TypeByName) searches every loaded assembly, the earlier
+    // tests' copies first; this makes it look in the running test's copy first.
+    static bool TypeHere(string name, ref Type __result)
+    {
+        foreach (var assembly in current.Assemblies)
+            if (assembly.GetType(name, false) is { } type) { __result = type; return false; }
+        return true;
+    }
 
     protected override Assembly Load(AssemblyName name) =>
         Array.IndexOf(Own, name.Name) >= 0 ? LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll")) : null;
@@ -29,7 +42,9 @@ sealed class Fresh : AssemblyLoadContext
     {
         var type = new StackFrame(1).GetMethod()!.DeclaringType!;
         if (GetLoadContext(type.Assembly) != Default) return false;
-        var copy = new Fresh().LoadFromAssemblyName(new AssemblyName("Tests")).GetType(type.FullName!)!;
+        current = new Fresh();
+        if (!looksHere) { looksHere = true; new Harmony("tests.fresh").Patch(AccessTools.Method(typeof(AccessTools), nameof(AccessTools.TypeByName)), new HarmonyMethod(typeof(Fresh), nameof(TypeHere))); }
+        var copy = current.LoadFromAssemblyName(new AssemblyName("Tests")).GetType(type.FullName!)!;
         try { copy.GetMethod(test)!.Invoke(Activator.CreateInstance(copy), null); }
         catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException!).Throw(); }
         return true;

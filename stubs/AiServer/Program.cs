@@ -14,6 +14,7 @@ namespace AiServer;
 internal static class Program
 {
     const double Speed = 2.0;                 // streamed lines are "synthesized" at twice real time
+    const double PollSeconds = 0.1;           // the plug-in polls a stream every 0.1 s
     const string CollectFile = "training-data.jsonl";
 
     sealed class Line
@@ -21,7 +22,7 @@ internal static class Program
         public string Key;
         public short[] Samples;
         public int Rate;
-        public Stopwatch Clock;
+        public int Polls;
     }
 
     static readonly Dictionary<string, (short[] pcm, int rate)> voices = new();
@@ -194,18 +195,19 @@ internal static class Program
         var samples = Voice(req, text, rate);
         if (samples == null) return "";
         var id = "s" + ++nextStream;
-        streams[id] = new Line { Key = (string)req["key"], Samples = samples, Rate = rate, Clock = Stopwatch.StartNew() };
+        streams[id] = new Line { Key = (string)req["key"], Samples = samples, Rate = rate };
         return id;
     }
 
-    /// <summary>The samples made since offset: they become ready at Speed times real time from the stream's start.</summary>
+    /// <summary>The samples made since offset: each poll finds Speed times a poll's interval more made, so a stream
+    /// keeps pace with the plug-in's clock (simulated or real) rather than this process's.</summary>
     static (JObject, string) Poll(JObject req)
     {
         var id = (string)req["stream"] ?? "";
         var offset = (int?)req["offset"] ?? 0;
         if (!streams.TryGetValue(id, out var s))
             return (new JObject { ["offset"] = offset, ["done"] = true, ["error"] = "unknown stream" }, id + " unknown");
-        var ready = (int)Math.Min(s.Samples.Length, s.Clock.Elapsed.TotalSeconds * Speed * s.Rate);
+        var ready = (int)Math.Min(s.Samples.Length, ++s.Polls * PollSeconds * Speed * s.Rate);
         offset = Math.Clamp(offset, 0, ready);
         var done = ready == s.Samples.Length;
         if (done) streams.Remove(id);

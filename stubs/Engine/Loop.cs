@@ -21,6 +21,7 @@ public static class EngineLoop
     // Runs one frame: the host calls this once a frame.
     public static void Frame(float deltaTime)
     {
+        Networking.UnityWebRequest.Settle();
         Time.deltaTime = deltaTime;
         Time.time += deltaTime;
         Time.realtimeSinceStartup += deltaTime;

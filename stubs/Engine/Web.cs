@@ -38,6 +38,7 @@ public class UnityWebRequest : IDisposable
     public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
 
     static readonly HttpClient http = new() { Timeout = Timeout.InfiniteTimeSpan };
+    static readonly List<Task> sending = new();
     readonly Dictionary<string, string> headers = new();
 
     public string url { get; set; }
@@ -64,8 +65,22 @@ public class UnityWebRequest : IDisposable
     {
         var op = new UnityWebRequestAsyncOperation { webRequest = this };
         result = Result.InProgress;
-        Task.Run(() => Send(op));
+        var task = Task.Run(() => Send(op));
+        lock (sending) sending.Add(task);
         return op;
+    }
+
+    // Waits for the requests sent so far: the frame loop calls it before the clock moves on, so a
+    // request to the local server is answered within a frame however fast the frames run.
+    internal static void Settle()
+    {
+        Task[] all;
+        lock (sending)
+        {
+            all = sending.ToArray();
+            sending.Clear();
+        }
+        Task.WaitAll(all);
     }
 
     async Task Send(UnityWebRequestAsyncOperation op)
