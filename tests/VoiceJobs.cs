@@ -134,7 +134,7 @@ public class VoiceJobs
     {
         if (Fresh.Elsewhere()) return;
         var root = World.Root();
-        World.Set(root, ("General", "AiServerUrl", "http://127.0.0.1:9"), ("Debug", "SpawnMaskedKey", "F8"),
+        World.Set(root, ("Debug", "SpawnMaskedKey", "F8"),
             ("Debug", "ForceBehaviour", "stare"), ("Debug", "NoAttack", "true"), ("Voice", "RandomClipSeconds", "5"));
         var log = World.Play(root, "wait 1", "click Allow", "land", "wait 1", "say 2", "wait 3", "press F8", "wait 20",
             (Action)(() => Assert.Null(Masked()[0].GetComponent<MimicVoice>())), "wait 40", "quit");

@@ -37,6 +37,9 @@ static class World
     /// </summary>
     internal static string Play(string root, string[] args, params object[] steps)
     {
+        // Without the AI server stand-in, the AI server is a free port where nothing listens.
+        if (!File.Exists(ConfigPath(root)) || !File.ReadAllText(ConfigPath(root)).Contains("AiServerUrl"))
+            Set(root, ("General", "AiServerUrl", $"http://127.0.0.1:{FreePort()}"));
         var output = new StringWriter();
         var console = Console.Out;
         Console.SetOut(TextWriter.Synchronized(output));
@@ -48,6 +51,15 @@ static class World
     }
 
     internal static string Play(string root, params object[] steps) => Play(root, Array.Empty<string>(), steps);
+
+    static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
 
     sealed class Script(object[] steps) : TextReader
     {
@@ -73,10 +85,7 @@ static class World
 
         internal AiServer(string root)
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            var port = FreePort();
             Url = $"http://127.0.0.1:{port}";
             process = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "AiServer.dll")}\" --port {port}")
             {
