@@ -212,7 +212,7 @@ public class Rules
     {
         if (Fresh.Elsewhere()) return;
         var root = World.Root();
-        World.Set(root, ("Brain", "NoAttack", "true"), ("Brain", "UseLlm", "false"));
+        World.Set(root, ("Debug", "NoAttack", "true"), ("Brain", "UseLlm", "false"));
         var log = World.Play(root, new[] { "--players", "Alice,Bob,Carol,Dave,Eve,Finn,Gus" },
             "wait 1", Put("Gus", 300, 0), "kill Gus",
             "land", "wait 1", "kill Finn",
@@ -240,7 +240,7 @@ public class Rules
     {
         if (Fresh.Elsewhere()) return;
         var root = World.Root();
-        World.Set(root, ("Brain", "NoAttack", "true"), ("Brain", "UseLlm", "false"), ("Brain", "SpawnWithScrap", "false"));
+        World.Set(root, ("Debug", "NoAttack", "true"), ("Brain", "UseLlm", "false"), ("Brain", "SpawnWithScrap", "false"));
         IEnumerable<MaskedPlayerEnemy> Living() => RoundManager.Instance.SpawnedEnemies.OfType<MaskedPlayerEnemy>().Where(m => !m.isEnemyDead);
         var copies = new List<string>();
         var steps = new List<object>
