@@ -62,7 +62,6 @@ namespace UnityEngine
 
         public int GetLayerIndex(string layerName) => controller == null ? -1 : System.Array.IndexOf(controller.layers, layerName);
         public void SetLayerWeight(int layerIndex, float weight) => weights[layerIndex] = weight;
-        public float GetLayerWeight(int layerIndex) => weights.TryGetValue(layerIndex, out var w) ? w : layerIndex == 0 ? 1 : 0;
 
         public bool HasState(int layerIndex, int stateID) => layerIndex >= 0 && layerIndex < layerCount;
         public bool IsInTransition(int layerIndex) => false;

@@ -30,12 +30,6 @@ namespace UnityEngine
             Array.Copy(data, 0, this.data, offsetSamples * channels, Math.Min(data.Length, this.data.Length - offsetSamples * channels));
             return true;
         }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            Array.Copy(this.data, offsetSamples * channels, data, 0, Math.Min(data.Length, this.data.Length - offsetSamples * channels));
-            return true;
-        }
     }
 
     public class AudioSource : Behaviour

@@ -50,7 +50,6 @@ public class NavMeshAgent : Behaviour
     public Vector3 destination { get; private set; }
     public bool hasPath { get; private set; }
     public float remainingDistance { get; private set; }
-    public bool pathPending => false;
     public bool isOnNavMesh => isActiveAndEnabled;
 
     public bool SetDestination(Vector3 target)

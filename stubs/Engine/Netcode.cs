@@ -47,12 +47,6 @@ namespace Unity.Netcode
             foreach (var b in Behaviours()) Run(b.OnNetworkSpawn);
         }
 
-        public void Despawn(bool destroy = true)
-        {
-            Unspawn();
-            if (destroy) Destroy(gameObject);
-        }
-
         void Unspawn()
         {
             if (!IsSpawned) return;

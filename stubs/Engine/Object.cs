@@ -178,7 +178,6 @@ public class MonoBehaviour : Behaviour
     public Coroutine StartCoroutine(IEnumerator routine) => EngineLoop.StartRoutine(this, routine);
     public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
     public void StopCoroutine(IEnumerator routine) => EngineLoop.StopRoutines(this, routine);
-    public void StopAllCoroutines() => EngineLoop.StopRoutines(this, null);
 }
 
 // Finds and runs the magic methods (Awake, Start, Update, ...) and keeps the object life cycle.

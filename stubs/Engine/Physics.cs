@@ -26,7 +26,6 @@ public static class Physics
 public class Collider : Component
 {
     public bool enabled = true;
-    public bool isTrigger;
     public virtual Bounds bounds => new(transform.position, Vector3.zero);
     public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
 }

@@ -14,8 +14,6 @@ public class Transform : Component
 
     public Transform parent { get => parentTransform; set => SetParent(value, true); }
     public Transform root => parentTransform is null ? this : parentTransform.root;
-    public int childCount => children.Count;
-    public Transform GetChild(int index) => children[index];
 
     public void SetParent(Transform newParent) => SetParent(newParent, true);
 
@@ -69,7 +67,6 @@ public class Transform : Component
         return new Vector3(Div(v.x, localScale.x), Div(v.y, localScale.y), Div(v.z, localScale.z));
     }
 
-    public Vector3 TransformDirection(Vector3 d) => rotation * d;
     public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
     public void LookAt(Transform target) => LookAt(target.position);

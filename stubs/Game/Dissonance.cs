@@ -31,8 +31,6 @@ namespace Dissonance
 
         public void SubscribeToRecordedAudio(IMicrophoneSubscriber listener) => subscribers.Add(listener);
 
-        public void UnsubscribeFromRecordedAudio(IMicrophoneSubscriber listener) => subscribers.Remove(listener);
-
         // The local player says these samples into the microphone; they go out over the next frames.
         public void Speak(float[] samples, int sampleRate)
         {
