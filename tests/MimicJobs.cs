@@ -11,14 +11,12 @@ namespace Tests;
 public class MimicJobs
 {
     static EnemyAI Enemy(int i) => RoundManager.Instance.SpawnedEnemies[i];
-    static PlayerControllerB Player(string name) => StartOfRound.Instance.allPlayerScripts.First(p => p.playerUsername == name);
     static float Flat(Vector3 a, Vector3 b) => Vector3.Distance(new Vector3(a.x, 0, a.z), new Vector3(b.x, 0, b.z));
-    static bool Before(string log, string a, string b) => log.IndexOf(a) is >= 0 and var i && log.IndexOf(b) > i;
 
     // Alice turns to the first Masked, so its brain overlay is on her screen.
     static readonly Action FaceIt = () =>
     {
-        var a = Player("Alice").transform;
+        var a = World.Player("Alice").transform;
         var to = Enemy(0).transform.position - a.position;
         a.rotation = Quaternion.LookRotation(new Vector3(to.x, 0, to.z));
     };
@@ -95,12 +93,12 @@ public class MimicJobs
             "wait 1", "kill Bob", "kill Carol", "wait 1", "state", "wait 3", "state",
             (Action)(() =>
             {
-                Assert.False(Player("Bob").deadBody.gameObject.activeSelf);
-                Assert.True(Player("Carol").deadBody.gameObject.activeSelf);
+                Assert.False(World.Player("Bob").deadBody.gameObject.activeSelf);
+                Assert.True(World.Player("Carol").deadBody.gameObject.activeSelf);
             }), "quit");
         Assert.Contains("Bob died with nobody watching; reviving as a Masked in 2s", log);
         Assert.Contains("Carol died while Alice watched; no revive", log);
-        Assert.True(Before(log, "player Carol at", "Masked #0 now copies Bob (revived)"), "gets up after the delay");
+        World.InOrder(log, "player Carol at", "Masked #0 now copies Bob (revived)");
         Assert.Matches(@"enemy #0 Masked at \(-\d+\.\d, 0\.0, \d+\.\d\) outside, copies Bob,", log);
         Assert.DoesNotContain("copies Carol", log);
     }
@@ -124,8 +122,7 @@ public class MimicJobs
         World.Set(root, ("Brain", "UseLlm", "false"), ("Brain", "Aggression", "1"), ("Brain", "AloneAttackSeconds", "0"));
         var log = World.Play(root, new[] { "--players", "Alice,Bob", "--with", "coroner" },
             "land", "run Bob -100 0", "wait 16", "spawn 0 20", "wait 40", "state", "quit");
-        Assert.True(Before(log, "Bob's Masked ambushes Alice", "Bob's Masked attacks Alice"));
-        Assert.True(Before(log, "Bob's Masked attacks Alice", "[Coroner] Alice died: "));
+        World.InOrder(log, "Bob's Masked ambushes Alice", "Bob's Masked attacks Alice", "[Coroner] Alice died: ");
         Assert.Contains("Bob", Regex.Match(log, @"\[Coroner\] Alice died: (.*)").Groups[1].Value);
         Assert.Contains("Bob's Masked killed Alice; nobody saw it", log);
         Assert.Contains("player Alice at (-3.0, 0.0, -1.0) in the ship, holds nothing, dead", log);
@@ -140,7 +137,7 @@ public class MimicJobs
         var log = World.Play(root, "land", "run Carol -100 0", "walk Alice -10 10", "wait 16", "face Bob -10 10", "spawn 0 20", "wait 10",
             "hit Alice", "wait 10", "state", "quit");
         Assert.Contains("Masked #0 now copies Carol", log);
-        Assert.True(Before(log, "Carol's Masked: Alice found it out (hit you)", "Carol's Masked attacks Alice (they know)"));
+        World.InOrder(log, "Carol's Masked: Alice found it out (hit you)", "Carol's Masked attacks Alice (they know)");
         // Bob saw the kill: the cover is blown
         Assert.Contains("Carol's Masked killed Alice; seen by Bob", log);
     }

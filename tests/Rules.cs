@@ -18,12 +18,10 @@ namespace Tests;
 
 public class Rules
 {
-    static PlayerControllerB P(string name) => StartOfRound.Instance.allPlayerScripts.First(p => p.playerUsername == name);
-
     // Stands a player outside at X Z, facing yaw degrees (0 is +z).
     static Action Put(string name, float x, float z, float yaw = 0) => () =>
     {
-        var p = P(name);
+        var p = World.Player(name);
         p.transform.position = new Vector3(x, 0, z);
         p.transform.rotation = Quaternion.Euler(0, yaw, 0);
         p.isInHangarShipRoom = false;
@@ -193,16 +191,16 @@ public class Rules
             {
                 HostServices.Instance.SetConsent(1, true);
                 HostServices.Instance.SetConsent(2, true);
-                MimicClips.Add(HostServices.PlayerKey(P("Bob")), Same(16000), 16000);
-                MimicClips.Add(HostServices.PlayerKey(P("Carol")), Same(16000), 16000);
+                MimicClips.Add(HostServices.PlayerKey(World.Player("Bob")), Same(16000), 16000);
+                MimicClips.Add(HostServices.PlayerKey(World.Player("Carol")), Same(16000), 16000);
                 HostServices.Instance.SetConsent(1, false);
                 HostServices.Instance.SetConsent(2, true);
-                Assert.False(HostServices.Instance.HasConsent(P("Bob")));
+                Assert.False(HostServices.Instance.HasConsent(World.Player("Bob")));
             }),
             "wait 31", (Action)(() =>
             {
-                Assert.Null(MimicClips.Pick(HostServices.PlayerKey(P("Bob"))));
-                Assert.NotNull(MimicClips.Pick(HostServices.PlayerKey(P("Carol"))));
+                Assert.Null(MimicClips.Pick(HostServices.PlayerKey(World.Player("Bob"))));
+                Assert.NotNull(MimicClips.Pick(HostServices.PlayerKey(World.Player("Carol"))));
             }),
             "quit");
     }
@@ -312,11 +310,11 @@ public class Rules
     public void Habits()
     {
         if (Fresh.Elsewhere()) return;
-        HabitRecorder.Clip Pick(Situation s) => HabitRecorder.Pick(P("Alice"), s);
+        HabitRecorder.Clip Pick(Situation s) => HabitRecorder.Pick(World.Player("Alice"), s);
         World.Play(World.Root(), "land", "wait 5",
             (Action)(() =>
             {
-                Assert.InRange(HabitRecorder.ClipCount(P("Alice")), 1, 2);
+                Assert.InRange(HabitRecorder.ClipCount(World.Player("Alice")), 1, 2);
                 Assert.Null(Pick(Situation.Group));
             }),
             "wait 10",
@@ -353,8 +351,8 @@ public class Rules
                 Assert.Equal("outside on the moon, 60 m from the ship", GameContext.Where(new Vector3(0, 0, -64), false));
                 Assert.Equal("outside on the moon, 60 m from the ship", GameContext.Where(new Vector3(0, 0, -65), false));
                 Assert.Equal("outside on the moon, 80 m from the ship", GameContext.Where(new Vector3(-75, 0, 0), false));
-                P("Alice").isInsideFactory = true;
-                Assert.Equal("inside the ship", GameContext.Where(P("Alice")));
+                World.Player("Alice").isInsideFactory = true;
+                Assert.Equal("inside the ship", GameContext.Where(World.Player("Alice")));
             }),
             "quit");
     }
@@ -387,9 +385,9 @@ public class Rules
                 CoronerBridge.RegisterFor("abE");
                 foreach (var hash in new[] { "ebcba174", "7907a397", "0047c01d" })
                     Assert.True(AdvancedCauseOfDeath.Registry.ContainsKey("DeathEnemyPlayerMimicAs" + hash), hash);
-                CoronerBridge.ReportKill("Bob", P("Carol"));
-                CoronerBridge.ReportKill("Carol", P("Carol"));
-                CoronerBridge.ReportKill("Zed", P("Carol"));
+                CoronerBridge.ReportKill("Bob", World.Player("Carol"));
+                CoronerBridge.ReportKill("Carol", World.Player("Carol"));
+                CoronerBridge.ReportKill("Zed", World.Player("Carol"));
             }),
             "quit");
         var lines = log.Split('\n').Where(l => l.StartsWith("[Coroner] Carol died: ")).Select(l => l[22..].Trim()).ToArray();

@@ -19,12 +19,6 @@ public class VoiceJobs
         foreach (var line in lines) Assert.Contains(line, cfg);
     };
 
-    static void InOrder(string log, params string[] parts)
-    {
-        var at = 0;
-        foreach (var part in parts) Assert.True((at = log.IndexOf(part, at, StringComparison.Ordinal)) >= 0, "missing in order: " + part);
-    }
-
     // A Masked copying Alice (who allowed her voice) in front of her; it answers her in solo mode.
     static void Mimicked(string root) => World.Set(root, ("Debug", "SoloMode", "true"), ("Debug", "SpawnMaskedKey", "F8"),
         ("Debug", "ForceBehaviour", "stare"), ("Debug", "NoAttack", "true"), ("Brain", "SmallTalkSeconds", "1000"));
@@ -38,7 +32,7 @@ public class VoiceJobs
         var log = World.Play(root, "wait 1", (Action)(() => Assert.True(ModNetwork.HostStatusKnown && ModNetwork.HostAiOnline)),
             "land", "wait 1", "leave", "wait 6", (Action)ai.Dispose, "land", "wait 11", "quit");
         // The round posted while the server is gone fails; posted ones while it is up don't.
-        InOrder(log, "AI server is online", "Round started on 41 Experimentation", "Round ended",
+        World.InOrder(log, "AI server is online", "Round started on 41 Experimentation", "Round ended",
             "Round started", "/round failed", "AI server is offline");
         Assert.Single(Regex.Matches(log, "/round failed"));
     }
@@ -55,7 +49,7 @@ public class VoiceJobs
             Saved(root, "VoiceCloningConsent = Allow", "ConsentIncludedSaving = true"),
             "press F9", "wait 1", "screen", Saved(root, "VoiceCloningConsent = Unset"),
             "click Deny", "wait 1", "screen", Saved(root, "VoiceCloningConsent = Deny"), "quit");
-        InOrder(log, "the host saves what you say to disk", "[screen] Allow", "[screen] Deny", "consent from Alice: allowed",
+        World.InOrder(log, "the host saves what you say to disk", "[screen] Allow", "[screen] Deny", "consent from Alice: allowed",
             "[screen] Allow", "[screen] Deny", "consent from Alice: denied", "[screen] (nothing)");
     }
 
@@ -123,7 +117,7 @@ public class VoiceJobs
             }))
             .Append("say 2").Concat(listen).Append((Action)(() => Assert.InRange(heard, 4, 20))).Append("quit").ToArray());
         // The first line starts with part of it made; the second is made whole first.
-        InOrder(log, "plays MimicLine0", "(streaming at", "plays MimicLine1");
+        World.InOrder(log, "plays MimicLine0", "(streaming at", "plays MimicLine1");
         var whole = Regex.Match(log, @"plays MimicLine1 \((\d+\.\d+) s\)");
         Assert.InRange(double.Parse(whole.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture), 0.5, 8);
         Assert.DoesNotContain("(streaming at", log[whole.Index..]);

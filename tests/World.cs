@@ -9,6 +9,8 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using Example;
+using GameNetcodeStuff;
+using Xunit;
 
 namespace Tests;
 
@@ -20,6 +22,15 @@ static class World
         var dir = Path.Combine(Path.GetTempPath(), "mimic-tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         return dir;
+    }
+
+    internal static PlayerControllerB Player(string name) => StartOfRound.Instance.allPlayerScripts.First(p => p.playerUsername == name);
+
+    /// <summary>The parts stand in the log in this order.</summary>
+    internal static void InOrder(string log, params string[] parts)
+    {
+        var at = 0;
+        foreach (var part in parts) Assert.True((at = log.IndexOf(part, at, StringComparison.Ordinal)) >= 0, "missing in order: " + part);
     }
 
     internal static string ConfigPath(string root) => Path.Combine(root, "BepInEx", "config", "com.nordebex.PlayerMimics.cfg");
