@@ -453,7 +453,7 @@ internal sealed partial class MimicBrain : MonoBehaviour
                 return true;
             case "go_inside":
             case "go_outside":
-                if ((action == "go_inside") == ((EnemyAI)Masked).isOutside) return false;   // already on that side
+                if ((action == "go_inside") != ((EnemyAI)Masked).isOutside) return false;   // already on that side
                 // Fire exits get a 10 m penalty, so the main entrance wins unless a fire exit is
                 // more than 10 m closer.
                 var door = DoorsHere().OrderBy(d => Vector3.Distance(transform.position, d.entrancePoint.position) + (d.entranceId == 0 ? 0f : 10f)).FirstOrDefault();

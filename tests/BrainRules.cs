@@ -193,6 +193,25 @@ public class BrainRules
         });
     }
 
+    [Fact]
+    public void DoorErrandSide()
+    {
+        if (Fresh.Elsewhere()) return;
+        Run(b =>
+        {
+            bool Start(string action) => (bool)Call(b, "StartTask", action, "", null, new Dictionary<string, GrabbableObject>());
+            foreach (var outside in new[] { true, false })
+            {
+                b.SetBehaviour(B.BlendIn);
+                b.Masked.isOutside = outside;
+                Assert.False(Start(outside ? "go_outside" : "go_inside"));
+                Assert.Equal(B.BlendIn, b.Current);
+                Assert.True(Start(outside ? "go_inside" : "go_outside"));
+                Assert.Equal((B.Entrance, outside), (b.Current, Get<EntranceTeleport>(b, "taskDoor").isEntranceToBuilding));
+            }
+        });
+    }
+
     static string Judge(EnemyAI e)
     {
         var d = Traverse.Create(AccessTools.Method(typeof(MimicBrain), "Judge").Invoke(null, new object[] { e }));
