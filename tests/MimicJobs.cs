@@ -134,8 +134,12 @@ public class MimicJobs
         if (Fresh.Elsewhere()) return;
         var root = World.Root();
         World.Set(root, ("Brain", "UseLlm", "false"), ("Brain", "Aggression", "0"));
-        var log = World.Play(root, "land", "run Carol -100 0", "walk Alice -10 10", "wait 16", "face Bob -10 10", "spawn 0 20", "wait 10",
-            "hit Alice", "wait 10", "state", "quit");
+        // a hit with a sign first: the copy backs off from Bob for 8 s instead of fighting
+        var log = World.Play(root, "land", "run Carol -100 0", "walk Alice -10 10", "item Stop sign -1.5 -1", "grab Bob", "wait 16", "face Bob -10 10",
+            "spawn 0 20", "wait 10", "hit Bob", "wait 1",
+            (Action)(() => Assert.Equal((PlayerMimics.MimicBrain.Behaviour.Flee, World.Player("Bob")), (PlayerMimics.MimicBrain.All[0].Current, PlayerMimics.MimicBrain.All[0].Target))),
+            "wait 12", "hit Alice", "wait 10", "state", "quit");
+        Assert.Contains("Bob picks up the Stop sign and holds it", log);
         Assert.Contains("Masked #0 now copies Carol", log);
         World.InOrder(log, "Carol's Masked: Alice found it out (hit you)", "Carol's Masked attacks Alice (they know)");
         // Bob saw the kill: the cover is blown
