@@ -55,13 +55,16 @@ public class MimicJobs
         using var ai = new World.AiServer(root);
         World.Set(root, ("Voice", "VoiceCloningConsent", "Allow"), ("Voice", "ConsentIncludesReplay", "true"),
             ("Debug", "ShowBrainOverlay", "true"), ("Debug", "LogPrompts", "true"));
-        var log = World.Play(root, "land", "spawn 0 10", "wait 50", FaceIt, "wait 0.1", "screen", "quit");
+        var log = World.Play(root, "land", "spawn 0 10", "wait 50", FaceIt, "wait 0.1", "screen", "walk Bob 0 20", "wait 8", "face Bob 0 0", "wait 10", "quit");
         Assert.Contains("AI server is online", log);
         Assert.Matches(@"\[decide\] prompt:\n\{.*""allowed"":\[", log);
         var answer = Regex.Match(log, @"\[decide\] answer: \{""action"":""(\w+)"",""target"":""(\w*)""");
         Assert.True(answer.Success);
         var (action, target) = (answer.Groups[1].Value, answer.Groups[2].Value);
         Assert.Contains(Overlay(log, @"\w+"), o => o.StartsWith($"{action} {target}") && o.Contains($"(turn 1: {action} from "));
+        // Bob sees the copy and the real Alice at once: his suspicion passes 30, and the answer says he is onto it
+        Assert.Matches(@"""name"":""Bob""[^}]*""suspicion_of_you"":([3-9]\d|100),", log);
+        World.InOrder(log, @"""onto_you"":""Bob""", "Alice's Masked: Bob found it out (made it clear they know)");
     }
 
     [Fact]

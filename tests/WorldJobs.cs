@@ -45,8 +45,9 @@ public class WorldJobs
         if (Fresh.Elsewhere()) return;
         var root = World.Root();
         World.Set(root, ("Brain", "DecisionInterval", "4"), ("Brain", "SpawnWithScrap", "false"));
+        // the players face the ship, so they don't watch the copy until they're onto it
         var log = WithAi(root, new[] { "--players", "Alice,Bob" },
-            Seq("land", "walk Alice 0 30", "walk Bob 1 30", "spawn", "item Flask 2 33", Repeat(60, "wait 5", "state"), "quit"));
+            Seq("land", "walk Alice 0 30", "walk Bob 1 30", "wait 10", "face Alice 0 0", "face Bob 0 0", "spawn", "item Flask 2 33", Repeat(60, "wait 5", "state"), "quit"));
         Assert.Matches(@"You picked up the Flask \(\$\d+", log);
         Assert.Matches(@"item Flask \(\$\d+\) at .* in the ship", log);
     }

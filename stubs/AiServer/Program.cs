@@ -158,6 +158,10 @@ internal static class Program
         // With the copied player's voice request, the line's audio starts at once.
         var stream = say.Length > 0 && req["voice"] is JObject voice ? StartStream(voice, say) : "";
 
+        // The listed player most suspicious of the mimic is onto it, from 30 on.
+        var onto = (req["players"] as JArray)?.Where(p => ((int?)p["suspicion_of_you"] ?? 0) >= 30)
+            .OrderByDescending(p => (int)p["suspicion_of_you"]).FirstOrDefault();
+
         var answer = new JObject
         {
             ["action"] = action,
@@ -167,7 +171,7 @@ internal static class Program
             ["emote"] = emote,
             ["sign_text"] = sign,
             ["reason"] = $"turn {n + 1}: {action} from {((JArray)req["allowed"])?.Count ?? 0} allowed actions",
-            ["onto_you"] = "",
+            ["onto_you"] = (string)onto?["name"] ?? "",
             ["stream"] = stream,
         };
         var raw = answer.ToString(Formatting.None);
