@@ -563,7 +563,7 @@ sealed class MimicDisguise : MonoBehaviour
     internal void Clap()
     {
         var clip = BetterEmotesCompat.RandomClap();
-        if (clip != null && Masked.movementAudio != null) Masked.movementAudio.PlayOneShot(clip);
+        if (clip != null && Masked.movementAudio != null) { Masked.movementAudio.pitch = 1; Masked.movementAudio.PlayOneShot(clip); }
     }
 }
 

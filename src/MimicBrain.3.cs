@@ -447,9 +447,9 @@ namespace PlayerMimics
 
         private void HabitJump()
         {
-            // No hop while crouching, out of breath, slowed by a hazard, animating, or too soon
-            // after the last one.
-            if (crouching || exhausted || Time.time - lastHabitJump < WebAvoidRange || HazardSpeedFactor < 0.99f || ((EnemyAI)Masked).inSpecialAnimation) return;
+            // No hop while crouching, out of breath, slowed by a hazard, animating, or while the
+            // last one (0.7 s: the 0.15 s crouch and about 0.54 s in the air) is still running.
+            if (crouching || exhausted || Time.time - lastHabitJump < 0.7f || HazardSpeedFactor < 0.99f || ((EnemyAI)Masked).inSpecialAnimation) return;
             lastHabitJump = Time.time;
             stamina = Mathf.Max(0f, stamina - 0.08f);     // a hop is not a sprint
             ModNetwork.Instance?.MimicJump(Masked);

@@ -326,7 +326,11 @@ internal sealed partial class MimicBrain : MonoBehaviour
 
         // Read before crossing, while isOutside still describes the side it is leaving.
         bool goingIn = Masked.isOutside;
-        CrossDoor(door);
+        if (!CrossDoor(door))
+        {
+            FinishTask(null, Behaviour.BlendIn);
+            return;
+        }
         // If watchers stay behind on the old side, the mimic holds its new side for 45 s;
         // WalkThroughDoorToward waits by the door instead of crossing back.
         if (AlivePlayers().Any(p => IsAudience(p) && p.isInsideFactory != goingIn))
@@ -505,19 +509,20 @@ internal sealed partial class MimicBrain : MonoBehaviour
         return best;
     }
 
-    private void CrossDoor(EntranceTeleport door)
+    private bool CrossDoor(EntranceTeleport door)
     {
         EntranceTeleport? exit = door.exitScript;
         // The exit is looked up on demand when the door has none yet; without one the crossing is
-        // skipped.
+        // skipped and false returned.
         if (exit == null && door.FindExitPoint())
             exit = door.exitScript;
         if (exit == null || exit.entrancePoint == null || ModNetwork.Instance == null)
-            return;
+            return false;
 
         lastDoorUse = Time.time;
         Vector3 spot = ExitSpot(exit.entrancePoint.position);
         ModNetwork.Instance.MimicEntrance(Masked!, door, spot, exit.entrancePoint.eulerAngles.y);
+        return true;
     }
 
     /// <summary>A walkable spot at the height of a door's point: right on it if possible,
