@@ -384,7 +384,7 @@ internal sealed class HostServices : MonoBehaviour
             offset = got.Value<int?>("offset") ?? offset;
             var speed = got.Value<float?>("speed") ?? 0;
             // offset is read as samples at 16 kHz, so an offset of 24000 logs as 1.5 s ready.
-            var ready = offset / 16000f;
+            var ready = (float)offset / AudioCodec.NetRate;
 
             // The start flag is sent exactly once, on the first reply that is either complete or
             // marked start_ok. After that, started keeps later pieces from restarting playback.
@@ -434,7 +434,7 @@ internal sealed class HostServices : MonoBehaviour
         ["name"] = brain.Copied.playerUsername,
         ["as_name"] = brain.Renamed ? brain.Name : "",
         ["text"] = text,
-        ["sample_rate"] = 16000,
+        ["sample_rate"] = AudioCodec.NetRate,
     };
 
     /// <summary>
@@ -448,8 +448,8 @@ internal sealed class HostServices : MonoBehaviour
         var b64 = r.Value<string>("pcm16") ?? "";
         if (b64.Length == 0) return Array.Empty<float>();
         // Audio without a rate is taken as 16 kHz; anything else is resampled to 16 kHz.
-        var rate = r.Value<int?>("sample_rate") ?? 16000;
-        return AudioCodec.Resample(AudioCodec.FromPcm16Base64(b64), rate, 16000);
+        var rate = r.Value<int?>("sample_rate") ?? AudioCodec.NetRate;
+        return AudioCodec.Resample(AudioCodec.FromPcm16Base64(b64), rate, AudioCodec.NetRate);
     }
 
     static void SendPiece(MimicBrain brain, int line, ref int seq, float[] samples, bool start, bool final)
@@ -461,7 +461,7 @@ internal sealed class HostServices : MonoBehaviour
             // Start and final go only on the last chunk of a piece. seq is passed by ref so
             // numbering runs on across calls for the same line.
             var last = i == pieces.Length - 1;
-            ModNetwork.Instance.VoiceStreamClientRpc(enemy, line, seq++, 16000, pieces[i],
+            ModNetwork.Instance.VoiceStreamClientRpc(enemy, line, seq++, AudioCodec.NetRate, pieces[i],
                 start && last, final && last);
         }
     }

@@ -281,7 +281,7 @@ sealed class MimicDisguise : MonoBehaviour
         deadPose = true;
         // Only emotes from 1000 up were started through TooManyEmotes, so only they are stopped
         // there.
-        if (playingEmote >= 1000) TooManyEmotesCompat.Stop(Masked);
+        if (playingEmote >= TooManyEmotesCompat.Base) TooManyEmotesCompat.Stop(Masked);
         playingEmote = 0;
         anim.ShowMaskedBody();
         anim.StopDriver();
@@ -294,8 +294,8 @@ sealed class MimicDisguise : MonoBehaviour
         // Emotes from 1000 up are custom animations, started and stopped through TooManyEmotes.
         if (State.Emote != playingEmote)
         {
-            if (playingEmote >= 1000) TooManyEmotesCompat.Stop(Masked);
-            if (State.Emote >= 1000) TooManyEmotesCompat.Play(Masked, State.Emote);
+            if (playingEmote >= TooManyEmotesCompat.Base) TooManyEmotesCompat.Stop(Masked);
+            if (State.Emote >= TooManyEmotesCompat.Base) TooManyEmotesCompat.Play(Masked, State.Emote);
             playingEmote = State.Emote;
         }
 
@@ -304,7 +304,7 @@ sealed class MimicDisguise : MonoBehaviour
         if (sign != null)
         {
             // Emote 10 is the one that holds up the sign.
-            var show = State.Emote == 10;
+            var show = State.Emote == BetterEmotesCompat.Sign;
             // Keep the sign at the spine's position within its parent.
             var spine = sign.transform.parent.Find("spine");
             if (spine != null) sign.transform.localPosition = spine.localPosition;

@@ -297,7 +297,7 @@ namespace PlayerMimics
             }
             var dt = Time.deltaTime;
             // Any emote stops the walking animations.
-            var emoting = state.Emote is > 0 and < 1000;
+            var emoting = state.Emote is > 0 and < TooManyEmotesCompat.Base;
             moving &= state.Emote == 0;
             var local = disguise.transform.InverseTransformDirection(velocity);
             var dir = new Vector2(local.x, local.z);

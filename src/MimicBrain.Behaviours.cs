@@ -86,10 +86,10 @@ namespace PlayerMimics
             {
                 afterEmote = next == Behaviour.Emote ? Current : next;
                 emote = emoteNum;
-                signText = emoteNum == 10 ? (sign.Length > 0 ? sign : "hi") : "";   // the sign emote needs some text
+                signText = emoteNum == BetterEmotesCompat.Sign ? (sign.Length > 0 ? sign : "hi") : "";   // the sign emote needs some text
                 // Keeps the current target when none was named; the sign emote runs 6 s, the
                 // others 4.5 s.
-                SetBehaviour(Behaviour.Emote, target ?? Target, emoteNum == 10 ? 6f : 4.5f);
+                SetBehaviour(Behaviour.Emote, target ?? Target, emoteNum == BetterEmotesCompat.Sign ? 6f : 4.5f);
             }
             else if (next != Current || target != Target)
                 SetBehaviour(next == Behaviour.Emote ? Behaviour.BlendIn : next, target, DefaultDuration(next));
@@ -325,7 +325,7 @@ namespace PlayerMimics
         {
             // Counts only horizontal speed above 1.2 m/s; a missing or disabled agent counts as
             // still.
-            get { NavMeshAgent a = ((EnemyAI)Masked).agent; if (a == null || !a.enabled) return false; Vector3 v = a.velocity; v.y = 0; return v.magnitude > 1.2f; }
+            get { NavMeshAgent a = ((EnemyAI)Masked).agent; if (a == null || !a.enabled) return false; Vector3 v = a.velocity; v.y = 0; return v.magnitude > HabitRecorder.MovingSpeed; }
         }
 
         private HabitRecorder.Situation MySituation()
@@ -343,7 +343,7 @@ namespace PlayerMimics
         /// <summary>
         /// Clips run at 10 frames a second: 2.35 s in is frame 23.
         /// </summary>
-        private int HabitFrameIndex => (int)((Time.time - habitStart) * 10f);
+        private int HabitFrameIndex => (int)((Time.time - habitStart) * HabitRecorder.SampleRate);
 
         private bool StartHabit()
         {
@@ -503,7 +503,7 @@ namespace PlayerMimics
         {
             float d = Vector3.Distance(transform.position, point);
             hazardLooks.TryGetValue(hazard, out int n);
-            bool havent = (n == 0 && d < 8f) || (n == 1 && d < 3f);   // one glance, then one close look
+            bool havent = (n == 0 && d < NoticeRange) || (n == 1 && d < 3f);   // one glance, then one close look
             if (!havent) return;
             // sight needs line of sight (walls stop it)
             if (Physics.Linecast(Head, point, StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore)) return;
@@ -539,7 +539,7 @@ namespace PlayerMimics
                     Vector3 away = Flat(target - mine);
                     if (away.sqrMagnitude < 0.01f) away = Flat(transform.position - mine);
                     if (away.sqrMagnitude < 0.01f) away = Vector3.forward;
-                    if (TryNavPoint(mine + away.normalized * 1.9000001f, 1.5f, out Vector3 clear)) target = clear;
+                    if (TryNavPoint(mine + away.normalized * (MineAvoidRange + 0.3f), 1.5f, out Vector3 clear)) target = clear;
                 }
             }
             // Going around a mine must not turn into dancing around it: while a chosen detour is still

@@ -94,7 +94,7 @@ namespace PlayerMimics
                     // The emote number is compared modulo 1000, so 10 and 1010 both count as the
                     // sign.
                     int btn = p.playerBodyAnimator.GetInteger("emoteNumber") % 1000;
-                    if (btn == 10)     // the sign emote
+                    if (btn == BetterEmotesCompat.Sign)
                     {
                         string text = SignText(p);
                         AddEvent($"{p.playerUsername} is holding up a sign at you" + (text.Length > 0 ? $" that says \"{text}\"" : ""),

@@ -149,7 +149,7 @@ internal sealed partial class MimicBrain : MonoBehaviour
             BreakWeb(w);
             return;
         }
-        var feet = pos + Vector3.up * WebAvoidRange;      // a web strip ~0.9 m above the transform catches a step
+        var feet = pos + Vector3.up * 0.9f;      // a web strip ~0.9 m above the transform catches a step
         foreach (var web in webs)
         {
             // Each web catches this Masked at most once, even after it is broken.
@@ -320,7 +320,7 @@ internal sealed partial class MimicBrain : MonoBehaviour
         {
             // Hand slots are shown 1-based to match the "slot3" form ResolveCarried accepts. Index
             // 4 is the belt.
-            var where = slot == 4 ? "belt" : $"slot{slot + 1}";
+            var where = slot == MimicInventory.Belt ? "belt" : $"slot{slot + 1}";
             shown.Add($"{where}: {Describe(item)}" + (slot == Inventory.Current ? " (in your hands)" : " (pocketed)"));
         }
         // An empty inventory is sent as a sentence instead of an empty array.
@@ -394,7 +394,7 @@ internal sealed partial class MimicBrain : MonoBehaviour
     {
         var r = itemRef.Trim().ToLowerInvariant();
         if (r is "" or "it" or "this" or "that" or "held" or "hand" or "item" or "hands" or "current") return Inventory.Held;
-        if (r is "belt" or "utility belt") return MimicInventory.Live(Inventory.Slots[4]);
+        if (r is "belt" or "utility belt") return MimicInventory.Live(Inventory.Slots[MimicInventory.Belt]);
         // "slot1" to "slot4" map to indices 0 to 3. Numbers outside that range fall through to a
         // name match.
         if (int.TryParse(r.Replace("slot", "").Trim(), out var n) && n is >= 1 and <= 4)

@@ -191,7 +191,7 @@ namespace PlayerMimics {
             if (glancePoint.HasValue && Time.time >= glancePointAt) {
                 Vector3 at = glancePoint.Value;
                 glancePoint = null;
-                if (!committed) LookAtPoint(at, Random.Range(0.8f, MineAvoidRange));
+                if (!committed) LookAtPoint(at, Random.Range(0.8f, 1.6f));
             }
             // No habits while fleeing, attacking, staring or emoting.
             bool doingSomething = committed || Current == Behaviour.Stare || Current == Behaviour.Emote;

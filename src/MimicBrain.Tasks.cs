@@ -646,7 +646,7 @@ internal sealed partial class MimicBrain : MonoBehaviour
             ? ""
             : string.Join(", ", inv.Items.Select(x =>
                   (x.Item1 == inv.Current ? "*" : "") + x.Item2.itemProperties.itemName +
-                  (x.Item1 == 4 ? " (belt)" : ""))) +
+                  (x.Item1 == MimicInventory.Belt ? " (belt)" : ""))) +
               $" ({MimicInventory.Pounds(inv.CarryWeight)} lb)";
         if (doing.Length == 0 && carried.Length == 0)
             return "";
@@ -717,7 +717,7 @@ internal sealed partial class MimicBrain : MonoBehaviour
         if (isSprinting)
         {
             if (Current != Behaviour.Attack || !lunging)
-                stamina = Mathf.Max(0f, stamina - dt / 5f * CarryWeight);
+                stamina = Mathf.Max(0f, stamina - dt / SprintSeconds * CarryWeight);
             // Speeds up slowly at rate dt but falls back ten times faster, so short sprints never
             // reach full speed.
             sprintMultiplier = Mathf.Lerp(sprintMultiplier, SprintMultiplierMax, dt);
@@ -726,7 +726,7 @@ internal sealed partial class MimicBrain : MonoBehaviour
         {
             // Recovery takes 14 s per full bar while walking and 9 s standing still, so climbing
             // from 0.1 back to the 0.3 restart takes about 2.8 s on the move or 1.8 s at rest.
-            stamina = Mathf.Min(1f, stamina + dt / (5f + (moving ? 9f : 4f)));
+            stamina = Mathf.Min(1f, stamina + dt / (SprintSeconds + (moving ? 9f : 4f)));
             if (exhausted && stamina >= 0.3f)
                 exhausted = false;
             sprintMultiplier = Mathf.Lerp(sprintMultiplier, 1f, 10f * dt);
@@ -766,7 +766,7 @@ internal sealed partial class MimicBrain : MonoBehaviour
         // crouched at weight 1.2 gives 4 / 1.5 / 1.2 ≈ 2.2. The cap is lifted only while sprinting
         // by habit.
         agent.speed = Current == Behaviour.Attack && lunging
-            ? 8f / CarryWeight
+            ? AttackSpeed / CarryWeight
             : Mathf.Min(Cfg.WalkSpeed.Value / (crouching ? 1.5f : 1f) * sprintMultiplier / CarryWeight,
                         isSprinting && habitSprint ? float.MaxValue : speedCap);
         agent.speed *= HazardSpeedFactor;

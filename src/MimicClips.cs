@@ -40,7 +40,7 @@ namespace PlayerMimics
             {
                 clips[key] = list = new List<Clip>();
             }
-            list.Add(new Clip { Samples = AudioCodec.Resample(samples, rate, 16000), RecordedAt = Time.time });
+            list.Add(new Clip { Samples = AudioCodec.Resample(samples, rate, AudioCodec.NetRate), RecordedAt = Time.time });
             // Each player keeps their 30 newest clips, and the oldest is dropped first.
             if (list.Count > PerPlayer)
             {

@@ -178,7 +178,7 @@ internal static class TooManyEmotesCompat
 		catch (Exception)
 		{
 		}
-		return enumerable.OrderBy((string _) => UnityEngine.Random.value).Take(24);
+		return enumerable.OrderBy((string _) => UnityEngine.Random.value).Take(Offered);
 	}
 
 	/// <summary>
@@ -191,13 +191,13 @@ internal static class TooManyEmotesCompat
 		{
 			return 0;
 		}
-		return 1000 + value;
+		return Base + value;
 	}
 
 	internal static string NameOf(int number)
 	{
 		Index();
-		int num = number - 1000;
+		int num = number - Base;
 		if (allEmotes == null || num < 0 || num >= allEmotes.Count)
 		{
 			return null;
@@ -221,7 +221,7 @@ internal static class TooManyEmotesCompat
 	internal static void Play(MaskedPlayerEnemy masked, int number)
 	{
 		object obj = ControllerOf(masked);
-		int num = number - 1000;
+		int num = number - Base;
 		// ControllerOf is null whenever Look failed, so allEmotes is non-null once this check
 		// passes.
 		if (obj == null || num < 0 || num >= allEmotes.Count)
@@ -366,7 +366,7 @@ internal static class TooManyEmotesCompat
 		}
 		// The emote also stops when the Masked dies or starts a kill, or when its state no longer
 		// names a TooManyEmotes emote.
-		__result = obj == null || flag2 || ((EnemyAI)mimicDisguise.Masked).isEnemyDead || mimicDisguise.Masked.inKillAnimation || mimicDisguise.State.Emote < 1000;
+		__result = obj == null || flag2 || ((EnemyAI)mimicDisguise.Masked).isEnemyDead || mimicDisguise.Masked.inKillAnimation || mimicDisguise.State.Emote < Base;
 		return false;
 	}
 }
