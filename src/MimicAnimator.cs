@@ -1,5 +1,7 @@
+using System.Collections.Generic;
 using GameNetcodeStuff;
 using UnityEngine;
+using UnityEngine.Animations.Rigging;
 
 namespace PlayerMimics
 {
@@ -19,10 +21,10 @@ namespace PlayerMimics
         private readonly RuntimeAnimatorController maskedController;
         private readonly RuntimeAnimatorController othersController;   // what StartOfRound gives a connected client's body
 
-        private readonly System.Collections.Generic.HashSet<string> driverParams = new System.Collections.Generic.HashSet<string>();
-        private readonly System.Collections.Generic.HashSet<string> bodyParams = new System.Collections.Generic.HashSet<string>();
-        private readonly System.Collections.Generic.Dictionary<string, int> bodyLayers = new System.Collections.Generic.Dictionary<string, int>();
-        private readonly System.Collections.Generic.List<UnityEngine.Animations.Rigging.IRigConstraint> armRigs = new System.Collections.Generic.List<UnityEngine.Animations.Rigging.IRigConstraint>();
+        private readonly HashSet<string> driverParams = new HashSet<string>();
+        private readonly HashSet<string> bodyParams = new HashSet<string>();
+        private readonly Dictionary<string, int> bodyLayers = new Dictionary<string, int>();
+        private readonly List<IRigConstraint> armRigs = new List<IRigConstraint>();
         // Mirroring is keyed on the shown state's full-path hash, per driver layer.
         internal bool OnPlayerBody { get; private set; }
         internal Animator Body => body;
@@ -184,7 +186,7 @@ namespace PlayerMimics
             // lazily by SetLayerWeight.
             bodyLayers.Clear();
             // The rigs are rebuilt after the rebind.
-            foreach (var rig in disguise.Masked.GetComponentsInChildren<UnityEngine.Animations.Rigging.RigBuilder>(true))
+            foreach (var rig in disguise.Masked.GetComponentsInChildren<RigBuilder>(true))
             {
                 rig.Clear();
                 rig.Build();
@@ -195,7 +197,7 @@ namespace PlayerMimics
         private void FindArmRigs()
         {
             armRigs.Clear();
-            foreach (var chain in disguise.Masked.GetComponentsInChildren<UnityEngine.Animations.Rigging.ChainIKConstraint>(true))
+            foreach (var chain in disguise.Masked.GetComponentsInChildren<ChainIKConstraint>(true))
             {
                 var tip = chain.data.tip;
                 if (tip == null)

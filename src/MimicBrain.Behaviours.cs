@@ -310,7 +310,7 @@ namespace PlayerMimics
         {
             // No hunt when attacks are disabled, while already attacking, while fleeing, or during
             // a special animation.
-            if (Cfg.NoAttack.Value || Current == Behaviour.Attack || Fleeing || ((EnemyAI)Masked).inSpecialAnimation) return;
+            if (Cfg.NoAttack.Value || Current == Behaviour.Attack || Fleeing || Masked.inSpecialAnimation) return;
             // Picks the nearest knower on the same side within 25 m.
             PlayerControllerB who = AliveFoundOut().Where(p => SameSide(p) && Dist(p) < 25f).OrderBy(Dist).FirstOrDefault();
             if (who == null) return;                                 // no knower nearby on this side
@@ -325,14 +325,14 @@ namespace PlayerMimics
         {
             // Counts only horizontal speed above 1.2 m/s; a missing or disabled agent counts as
             // still.
-            get { NavMeshAgent a = ((EnemyAI)Masked).agent; if (a == null || !a.enabled) return false; Vector3 v = a.velocity; v.y = 0; return v.magnitude > HabitRecorder.MovingSpeed; }
+            get { NavMeshAgent a = Masked.agent; if (a == null || !a.enabled) return false; Vector3 v = a.velocity; v.y = 0; return v.magnitude > HabitRecorder.MovingSpeed; }
         }
 
         private HabitRecorder.Situation MySituation()
         {
             HabitRecorder.Situation s = HabitRecorder.Situation.None;
             if (HabitMoving) s |= HabitRecorder.Situation.Moving;
-            if (!((EnemyAI)Masked).isOutside) s |= HabitRecorder.Situation.Inside;
+            if (!Masked.isOutside) s |= HabitRecorder.Situation.Inside;
             if (AlivePlayers().Any(p => IsAudience(p) && SameSide(p) && Dist(p) < 8f)) s |= HabitRecorder.Situation.Group;
             if (HabitRecorder.NearLoot(transform.position)) s |= HabitRecorder.Situation.Loot;
             if (voice == null) voice = GetComponent<MimicVoice>();
@@ -406,8 +406,8 @@ namespace PlayerMimics
             float baseYaw = habitBaseYaw;
             // In a moving clip the recorded yaw is relative to the walking direction once speed
             // tops 0.5 m/s.
-            if (moving && ((EnemyAI)Masked).agent != null && ((EnemyAI)Masked).agent.velocity.sqrMagnitude > 0.25f)
-                baseYaw = Yaw(((EnemyAI)Masked).agent.velocity);
+            if (moving && Masked.agent != null && Masked.agent.velocity.sqrMagnitude > 0.25f)
+                baseYaw = Yaw(Masked.agent.velocity);
             Vector3 dir = Quaternion.Euler(f.Pitch, baseYaw + f.Yaw, 0f) * Vector3.forward;
             Vector3 point = Head + dir * 6f;
             // A new point within 4° of the one held is not resent; the hold is extended, with a
@@ -426,7 +426,7 @@ namespace PlayerMimics
         /// </summary>
         private bool HabitBodyAllowed => (Current == Behaviour.BlendIn || Current == Behaviour.Wander
                                           || Current == Behaviour.Follow || Current == Behaviour.Stare)
-                                         && !Fleeing && !((EnemyAI)Masked).inSpecialAnimation && !HuntingKnower;
+                                         && !Fleeing && !Masked.inSpecialAnimation && !HuntingKnower;
 
         // Drives crouch, sprint and jumps from the clip's frames.
         private void HabitBodyStep()
@@ -449,7 +449,7 @@ namespace PlayerMimics
         {
             // No hop while crouching, out of breath, slowed by a hazard, animating, or while the
             // last one (0.7 s: the 0.15 s crouch and about 0.54 s in the air) is still running.
-            if (crouching || exhausted || Time.time - lastHabitJump < 0.7f || HazardSpeedFactor < 0.99f || ((EnemyAI)Masked).inSpecialAnimation) return;
+            if (crouching || exhausted || Time.time - lastHabitJump < 0.7f || HazardSpeedFactor < 0.99f || Masked.inSpecialAnimation) return;
             lastHabitJump = Time.time;
             stamina = Mathf.Max(0f, stamina - 0.08f);     // a hop is not a sprint
             ModNetwork.Instance?.MimicJump(Masked);
@@ -548,7 +548,7 @@ namespace PlayerMimics
                 return detour.Value;
             detour = null;
             // Check the path ahead for noticed hazards and route around the first one in the way.
-            if (!((EnemyAI)Masked).agent.isOnNavMesh || !UnityEngine.AI.NavMesh.CalculatePath(transform.position, target, -1, hazardPath)) return target;
+            if (!Masked.agent.isOnNavMesh || !NavMesh.CalculatePath(transform.position, target, -1, hazardPath)) return target;
             Vector3[] c = hazardPath.corners;
             float len = 0f;
             // Only about the first 15 m of path is checked; the segment that crosses 15 m is still
@@ -561,8 +561,8 @@ namespace PlayerMimics
                 {
                     // The first hazard found on the earliest segment decides the detour, which is
                     // remembered together with its target.
-                    Vector3? around = (hz as Landmine) is Landmine mm ? AroundMine(s0, s1, mm.transform.position)
-                                    : (hz as SandSpiderWebTrap) is SandSpiderWebTrap w ? AroundWeb(s0, s1, w) : null;
+                    Vector3? around = hz is Landmine mm ? AroundMine(s0, s1, mm.transform.position)
+                                    : hz is SandSpiderWebTrap w ? AroundWeb(s0, s1, w) : null;
                     if (around == null) continue;
                     detour = around; detourFor = target;
                     return around.Value;

@@ -30,10 +30,10 @@ namespace PlayerMimics
                 // Each witness gets a full 1.0 of suspicion.
                 foreach (var w in attackWitnesses) AddSuspicion(w, 1.0f);
                 AddEvent($"You killed {victim.playerUsername}. " +
-                         $"{string.Join(", ", System.Linq.Enumerable.Select(attackWitnesses, w => w.playerUsername))} saw it.", decideNow: true);
+                         $"{string.Join(", ", attackWitnesses.Select(w => w.playerUsername))} saw it.", decideNow: true);
             }
             Plugin.Log.LogInfo($"{Copied.playerUsername}'s Masked killed {victim.playerUsername}; " +
-                $"{(CoverBlown ? "seen by " + string.Join(", ", System.Linq.Enumerable.Select(attackWitnesses, w => w.playerUsername)) : "nobody saw it")}");
+                $"{(CoverBlown ? "seen by " + string.Join(", ", attackWitnesses.Select(w => w.playerUsername)) : "nobody saw it")}");
         }
 
         internal void Tick()
@@ -81,7 +81,7 @@ namespace PlayerMimics
             if (replyTo != null && Time.time - replyAt > 15f) replyTo = null;
 
             // Suspicion forgets over time unless the player already knows the truth.
-            foreach (int id in System.Linq.Enumerable.ToList(suspicion.Keys))
+            foreach (int id in suspicion.Keys.ToList())
                 suspicion[id] = knowsTruth.Contains(id) ? 1f : Mathf.Max(0f, suspicion[id] - 0.005f * dt);
 
             foreach (var p in players)
@@ -291,7 +291,7 @@ namespace PlayerMimics
                 && All.Any(b => b != this && b != null && b.requestPending && b.pendingIsReply)) return true;
             // A mimic never goes more than 25 s without a full decision.
             if (Time.time - lastThoughtAt > 25f) return false;
-            if (IsTask(Current) || CanAttack(out _) || TalkPolicy().Item1) return false; // a decision has something to decide
+            if (IsTask(Current) || CanAttack(out _) || TalkPolicy().talk) return false; // a decision has something to decide
             if (Current is not (Behaviour.BlendIn or Behaviour.Follow)) return false;
             // The round trip is skipped only with crew within 40 m. Alone, it keeps deciding.
             return Crew(40f).Any();
@@ -367,10 +367,8 @@ namespace PlayerMimics
                 if (OthersWith(p) > 0) ((JObject)players.Last)["another_masked_is_with_them"] = true;
             }
 
-            var talk = TalkPolicy();
-            bool talkAllowed = talk.Item1;
-            string talkWhy = talk.Item2;
-            var recent = new JArray(events.Select(e => $"{Mathf.RoundToInt(Time.time - e.Item1)}s ago: {e.Item2}"));
+            var (talkAllowed, talkWhy) = TalkPolicy();
+            var recent = new JArray(events.Select(e => $"{Mathf.RoundToInt(Time.time - e.Time)}s ago: {e.Text}"));
             var allowed = new JArray("blend_in", "follow", "stare", "wander", "lure", "flee", "emote");
             if (canAttack) allowed.Add("attack");
             // The normalized day runs from 6:00 to 24:00, so 0.5 gives 15:00. Without TimeOfDay

@@ -225,7 +225,7 @@ internal sealed partial class MimicBrain : MonoBehaviour
 
     /// <summary>The doors on this Masked's side of the wall.</summary>
     private IEnumerable<EntranceTeleport> DoorsHere()
-        => Doors().Where(d => d.isEntranceToBuilding == ((EnemyAI)Masked).isOutside);
+        => Doors().Where(d => d.isEntranceToBuilding == Masked.isOutside);
 
     /// <summary>How a door is named in the prompt.</summary>
     private static string DoorName(EntranceTeleport d) => d.entranceId == 0 ? "the main entrance" : "a fire exit";
@@ -356,7 +356,7 @@ internal sealed partial class MimicBrain : MonoBehaviour
             if (Inventory.Items.Any(x => x.Slot != Inventory.Current) && !Inventory.HandsFull)
                 allowed.Add("hold");
         }
-        if (DoorsHere().Any()) allowed.Add(((EnemyAI)Masked).isOutside ? "go_inside" : "go_outside");
+        if (DoorsHere().Any()) allowed.Add(Masked.isOutside ? "go_inside" : "go_outside");
         // Still offered while already heading to the ship, so the model can keep that choice.
         if (!InShipRoom() || Current == Behaviour.GoToShip) allowed.Add("go_to_ship");
     }
@@ -453,7 +453,7 @@ internal sealed partial class MimicBrain : MonoBehaviour
                 return true;
             case "go_inside":
             case "go_outside":
-                if ((action == "go_inside") != ((EnemyAI)Masked).isOutside) return false;   // already on that side
+                if ((action == "go_inside") != Masked.isOutside) return false;   // already on that side
                 // Fire exits get a 10 m penalty, so the main entrance wins unless a fire exit is
                 // more than 10 m closer.
                 var door = DoorsHere().OrderBy(d => Vector3.Distance(transform.position, d.entrancePoint.position) + (d.entranceId == 0 ? 0f : 10f)).FirstOrDefault();
@@ -477,7 +477,7 @@ internal sealed partial class MimicBrain : MonoBehaviour
     {
         if (!Cfg.GrabScrapNearPlayers.Value
             || Current is not (Behaviour.Idle or Behaviour.Stay or Behaviour.Wander)
-            || Fleeing || HuntingKnower || ((EnemyAI)Masked).inSpecialAnimation
+            || Fleeing || HuntingKnower || Masked.inSpecialAnimation
             || Time.time - lastPassingGrab < 12f || Inventory.HandsFull
             || Inventory.CarryWeight > 1.35f || InShipRoom()) return;
         var watchers = AlivePlayers().Where(p => IsAudience(p) && SameSide(p) && Dist(p) < 12f).ToList();

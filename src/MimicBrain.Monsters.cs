@@ -215,7 +215,7 @@ internal sealed partial class MimicBrain : MonoBehaviour
     private string heading = "";
     private float slotAngle = 40f, slotDistance = 3f;
     private float followReactAt = -1f, lastFollowPath = -100f;
-    private readonly Dictionary<PlayerControllerB, (Vector3 Pos, Vector3 SeenAt, float Time)> playerMotion = new();
+    private readonly Dictionary<PlayerControllerB, (Vector3 Pos, Vector3 Velocity, float Time)> playerMotion = new();
     private float shutOutSince = -1f;
     private readonly HashSet<EnemyAI> monstersSeen = new();
     private readonly Dictionary<EnemyAI, float> reactAt = new();

@@ -31,11 +31,11 @@ namespace PlayerMimics {
                 // Looks closer than 0.3m across the ground give no usable direction and are
                 // ignored.
                 if (d.sqrMagnitude > 0.09f) {
-                    float yaw = MimicBrain.Yaw(d);
+                    float yaw = Yaw(d);
                     // While walking, keep the body along the path unless the look is
                     // close to the walking direction or facing the look is wanted.
                     if (!moving || faceLookWhileMoving ||
-                        Mathf.Abs(Mathf.DeltaAngle(yaw, MimicBrain.Yaw(vel))) < 100f)
+                        Mathf.Abs(Mathf.DeltaAngle(yaw, Yaw(vel))) < 100f)
                         return yaw;
                 }
             }
@@ -44,7 +44,7 @@ namespace PlayerMimics {
             desired.y = 0;
             // moving can only be true when agent was found, because vel stays zero otherwise.
             // desiredVelocity is used when it is above 0.5 m/s, and the actual velocity otherwise.
-            return MimicBrain.Yaw(desired.sqrMagnitude > 0.25f ? desired : vel);
+            return Yaw(desired.sqrMagnitude > 0.25f ? desired : vel);
         }
 
         /// <summary>
@@ -73,15 +73,15 @@ namespace PlayerMimics {
                 Vector3 pos = p.transform.position;
                 // The first sighting, or a sample under 10ms after the last, restarts the entry
                 // with zero velocity and the current time.
-                if (playerMotion.TryGetValue(p, out var prev) && now - prev.Item3 > 0.01f) {
-                    Vector3 rate = (pos - prev.Item1) / (now - prev.Item3);
+                if (playerMotion.TryGetValue(p, out var prev) && now - prev.Time > 0.01f) {
+                    Vector3 rate = (pos - prev.Pos) / (now - prev.Time);
                     rate.y = 0;
                     // Example: 10m covered in 0.2s is 50 m/s, over the 25 m/s limit, so that
                     // sample counts as zero.
                     if (rate.magnitude > 25f) rate = Vector3.zero; // a teleport isn't a speed
                     // Each sample carries half the weight: a smoothed 2 m/s and a new 4 m/s give 3
                     // m/s.
-                    playerMotion[p] = (pos, Vector3.Lerp(prev.Item2, rate, 0.5f), now);
+                    playerMotion[p] = (pos, Vector3.Lerp(prev.Velocity, rate, 0.5f), now);
                 } else {
                     playerMotion[p] = (pos, Vector3.zero, now);
                 }
@@ -89,7 +89,7 @@ namespace PlayerMimics {
         }
 
         private Vector3 VelocityOf(PlayerControllerB p) {
-            return playerMotion.TryGetValue(p, out var m) ? m.Item2 : Vector3.zero;
+            return playerMotion.TryGetValue(p, out var m) ? m.Velocity : Vector3.zero;
         }
 
         /// <summary>Where to look: at a player (tracked on their head), at a host-aimed

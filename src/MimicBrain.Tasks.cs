@@ -215,7 +215,7 @@ internal sealed partial class MimicBrain : MonoBehaviour
         // Counted after the drop with the dropped item left out; only the last drop of a run
         // passes true to AddEvent.
         bool more = dropAll && Inventory.Items.Any(x =>
-            x.Item2 != item && (!dropScrapOnly || x.Item2.itemProperties.isScrap));
+            x.Item != item && (!dropScrapOnly || x.Item.itemProperties.isScrap));
         AddEvent(giveTo != null
                 ? "You dropped the " + item.itemProperties.itemName + " for " + giveTo.playerUsername + "."
                 : InShipRoom() && item.itemProperties.isScrap
@@ -242,7 +242,7 @@ internal sealed partial class MimicBrain : MonoBehaviour
         if (held != null && (!dropScrapOnly || held.itemProperties.isScrap))
             return held;
 
-        return Inventory.Items.Select(x => x.Item2)
+        return Inventory.Items.Select(x => x.Item)
             .FirstOrDefault(i => !dropScrapOnly || i.itemProperties.isScrap);
     }
 
@@ -389,7 +389,7 @@ internal sealed partial class MimicBrain : MonoBehaviour
             return;
         shipArrived = true;
 
-        if (Inventory!.Items.Any(x => x.Item2.itemProperties.isScrap))
+        if (Inventory!.Items.Any(x => x.Item.itemProperties.isScrap))
         {
             // GoToShip is itself a task, so BeginTask keeps the objective saved before the trip.
             BeginTask(Behaviour.Drop, null, 20f);
@@ -645,8 +645,8 @@ internal sealed partial class MimicBrain : MonoBehaviour
         string carried = inv == null || inv.IsEmpty
             ? ""
             : string.Join(", ", inv.Items.Select(x =>
-                  (x.Item1 == inv.Current ? "*" : "") + x.Item2.itemProperties.itemName +
-                  (x.Item1 == MimicInventory.Belt ? " (belt)" : ""))) +
+                  (x.Slot == inv.Current ? "*" : "") + x.Item.itemProperties.itemName +
+                  (x.Slot == MimicInventory.Belt ? " (belt)" : ""))) +
               $" ({MimicInventory.Pounds(inv.CarryWeight)} lb)";
         if (doing.Length == 0 && carried.Length == 0)
             return "";

@@ -23,7 +23,7 @@ internal static class MonsterLure
 	private static readonly Dictionary<EnemyAI, Lure> active = [];
 	private static readonly Dictionary<EnemyAI, float> nextTry = [];
 
-	private static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods()
+	private static IEnumerable<System.Reflection.MethodBase> TargetMethods()
 	{
 		yield return AccessTools.Method(typeof(SandSpiderAI), nameof(SandSpiderAI.DoAIInterval));
 		yield return AccessTools.Method(typeof(CrawlerAI), nameof(CrawlerAI.DoAIInterval));
