@@ -236,11 +236,11 @@ namespace PlayerMimics
             (bool talk, string talkWhy) = TalkPolicy();
             // Lists only players above 1% suspicion as name:percent; 0.42 shows as ":42" after the
             // name.
-            string favourites = string.Join(" ", AlivePlayers().Where(p => Suspicion(p) > 0.01f).Select(p => $"{p.playerUsername}:{Suspicion(p) * 100f:0}"));
+            string suspects = string.Join(" ", AlivePlayers().Where(p => Suspicion(p) > 0.01f).Select(p => $"{p.playerUsername}:{Suspicion(p) * 100f:0}"));
             Disguise.DebugText = (Renamed ? Name + " (" + Copied.playerUsername + ")" : Copied.playerUsername) + " | " + CurrentAction() + " " + Target?.playerUsername +
                 (heading.Length > 0 ? " -> " + heading : "") + "\n" +
                 $"with group {SecondsWithGroup:0}s | {attackWhy}\n" +
-                $"stamina {stamina * 100f:0}%{(exhausted ? " (out of breath)" : "")} | " + "talk: " + (talk ? "yes" : "no") + " (" + talkWhy + ")" + " | sus " + favourites + "\n" +
+                $"stamina {stamina * 100f:0}%{(exhausted ? " (out of breath)" : "")} | " + "talk: " + (talk ? "yes" : "no") + " (" + talkWhy + ")" + " | sus " + suspects + "\n" +
                 HabitOverlay() + AttackLine() + ItemsOverlay() + LastReason + "\n" + (lastSay.Length > 0 ? "\"" + lastSay + "\"" : "");
         }
 
@@ -503,8 +503,8 @@ namespace PlayerMimics
         {
             float d = Vector3.Distance(transform.position, point);
             hazardLooks.TryGetValue(hazard, out int n);
-            bool havent = (n == 0 && d < NoticeRange) || (n == 1 && d < 3f);   // one glance, then one close look
-            if (!havent) return;
+            bool lookDue = (n == 0 && d < NoticeRange) || (n == 1 && d < 3f);   // one glance, then one close look
+            if (!lookDue) return;
             // sight needs line of sight (walls stop it)
             if (Physics.Linecast(Head, point, StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore)) return;
             // A look is counted only with clear sight, so a blocked view does not use up one of

@@ -93,8 +93,8 @@ namespace PlayerMimics
                 {
                     // The emote number is compared modulo 1000, so 10 and 1010 both count as the
                     // sign.
-                    int btn = p.playerBodyAnimator.GetInteger("emoteNumber") % 1000;
-                    if (btn == BetterEmotesCompat.Sign)
+                    int emoteNumber = p.playerBodyAnimator.GetInteger("emoteNumber") % 1000;
+                    if (emoteNumber == BetterEmotesCompat.Sign)
                     {
                         string text = SignText(p);
                         AddEvent($"{p.playerUsername} is holding up a sign at you" + (text.Length > 0 ? $" that says \"{text}\"" : ""),
@@ -103,8 +103,8 @@ namespace PlayerMimics
                         // which is more than any other cue here.
                         AddSuspicion(p, 0.15f * dt * 5f);
                     }
-                    else if (btn > 0 && btn < BetterEmotesCompat.EmoteNames.Length)
-                        AddEvent($"{p.playerUsername} is doing the {BetterEmotesCompat.EmoteNames[btn]} emote near you", cooldownKey: $"emote{p.playerClientId}", 20f, decideNow: false);
+                    else if (emoteNumber > 0 && emoteNumber < BetterEmotesCompat.EmoteNames.Length)
+                        AddEvent($"{p.playerUsername} is doing the {BetterEmotesCompat.EmoteNames[emoteNumber]} emote near you", cooldownKey: $"emote{p.playerClientId}", 20f, decideNow: false);
                     else
                     {
                         string other = TooManyEmotesCompat.PlayerEmote(p);
@@ -125,12 +125,12 @@ namespace PlayerMimics
             // Someone who sees the Masked and the real player at the same time.
             if (!Copied.isPlayerDead && Copied.isPlayerControlled && SameSide(Copied) && Dist(Copied) < 30f && !Solo && !Renamed)
             {
-                Vector3 camp = Copied.gameplayCamera.transform.position;
+                Vector3 realHead = Copied.gameplayCamera.transform.position;
                 foreach (var p in players)
                 {
                     if (p == Copied) continue;
                     if (!SeesMe(p, 30f, 50f)) continue;
-                    if (!Sees(p, camp, 30f, 50f)) continue;
+                    if (!Sees(p, realHead, 30f, 50f)) continue;
                     // This repeats on every tick that both stay in view, so suspicion keeps
                     // climbing. The event key only limits the message to once per 20 s.
                     AddSuspicion(p, 0.5f);
@@ -232,21 +232,21 @@ namespace PlayerMimics
                 JObject ctx = BuildContext(out var view);
                 ctx["mimic"] = Masked.NetworkObjectId.ToString();
                 if (Cfg.CollectTrainingData.Value) ctx["collect"] = true;    // host decides + records this context
-                JObject ep = host.VoiceRequest(this);
-                if (ep != null) ctx["voice"] = ep;
+                JObject voiceRequest = host.VoiceRequest(this);
+                if (voiceRequest != null) ctx["voice"] = voiceRequest;
                 host.Post("/decide", ctx, 30, result =>
                 {
                     // The count drops before the staleness check, so superseded requests still
                     // free their slot.
                     pendingRequests--;
-                    string stale = result?.Value<string>("stream") ?? "";
+                    string stream = result?.Value<string>("stream") ?? "";
                     // requestPending is left set here because the newer request owns it. Any line
                     // already being streamed for the old answer is cancelled.
-                    if (seq != requestSeq) { if (stale.Length > 0) host.CancelLine(stale); return; }   // superseded by a newer question
+                    if (seq != requestSeq) { if (stream.Length > 0) host.CancelLine(stream); return; }   // superseded by a newer question
                     requestPending = false;
                     // A destroyed Unity object compares equal to null, and the callback can arrive
                     // after the Masked is gone.
-                    if (this == null || Masked == null || Masked.isEnemyDead) { if (stale.Length > 0) host.CancelLine(stale); return; }
+                    if (this == null || Masked == null || Masked.isEnemyDead) { if (stream.Length > 0) host.CancelLine(stream); return; }
                     // A null result falls back to scripted play. A result flagged stale is ignored
                     // but still reaches the re-decide below.
                     if (result == null)
@@ -258,7 +258,7 @@ namespace PlayerMimics
                         if (Cfg.LogPrompts.Value)
                             Plugin.Log.LogInfo($"[decide] prompt:\n{result.Value<string>("prompt")}\n[decide] answer: {result.Value<string>("raw")}");
                         string early = result.Value<string>("say") ?? "";
-                        earlyStream = stale; earlyText = early.Trim();
+                        earlyStream = stream; earlyText = early.Trim();
                         OntoMe(result.Value<string>("onto_you") ?? "");
                         Apply(result.Value<string>("action") ?? "", result.Value<string>("target") ?? "",
                               result.Value<string>("item") ?? "", early,

@@ -486,11 +486,11 @@ internal sealed partial class MimicBrain : MonoBehaviour
         {
             if (passedOver.Contains(item)) continue;
             var at = item.transform.position;
-            var mine = Vector3.Distance(at, transform.position);
-            if (mine > 3.5f || !item.itemProperties.isScrap || item.isInShipRoom || item.isInElevator
+            var dist = Vector3.Distance(at, transform.position);
+            if (dist > 3.5f || !item.itemProperties.isScrap || item.isInShipRoom || item.isInElevator
                 || DockedApparatus(item) || !Inventory.CanTake(item, out _)) continue;
             // Leave it to a player who is nearer to it.
-            if (watchers.Any(p => Vector3.Distance(p.transform.position, at) < mine)) continue;
+            if (watchers.Any(p => Vector3.Distance(p.transform.position, at) < dist)) continue;
             // The item is marked before the roll, so each item gets one 70% roll and a failed roll
             // is not retried every frame.
             passedOver.Add(item);

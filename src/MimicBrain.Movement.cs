@@ -295,8 +295,8 @@ namespace PlayerMimics {
 
         /// <summary>Stay close to one player; while they stand around, rest at spots near
         /// them — at or beside a point of interest when there's one.</summary>
-        private const float MineRange = 10f;     // how far around the anchor a point of interest may be
-        private const float MineMinDist = 2f;    // a point of interest closer to the mimic than this is skipped
+        private const float PoiRange = 10f;     // how far around the anchor a point of interest may be
+        private const float PoiMinDist = 2f;    // a point of interest closer to the mimic than this is skipped
 
         private void BlendIn() {
             PlayerControllerB pick = StickWith();
@@ -336,8 +336,8 @@ namespace PlayerMimics {
             Vector3 anchorPos = anchor.transform.position;
             bool inside = anchor.isInsideFactory;
             var near = Pois().Where(p => p.Inside == inside &&
-                Vector3.Distance(p.Pos, anchorPos) < MineRange &&
-                Vector3.Distance(p.Pos, transform.position) > MineMinDist).ToList();
+                Vector3.Distance(p.Pos, anchorPos) < PoiRange &&
+                Vector3.Distance(p.Pos, transform.position) > PoiMinDist).ToList();
             if (near.Count > 0 && Random.value < 0.6f) {
                 Poi p = near[Random.Range(0, near.Count)];
                 // A ring 1.2m around the point, snapped within 2.5m so it lands beside the object

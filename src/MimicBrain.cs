@@ -427,15 +427,15 @@ internal sealed partial class MimicBrain : MonoBehaviour
     void OnRevived(PlayerControllerB[] witnesses)
     {
         var who = Copied.playerUsername;
-        var who2 = witnesses.Where(p => p != null && p != Copied && p.isPlayerControlled && !p.isPlayerDead).ToList();
-        if (who2.Count > 0)
+        var seenBy = witnesses.Where(p => p != null && p != Copied && p.isPlayerControlled && !p.isPlayerDead).ToList();
+        if (seenBy.Count > 0)
         {
             // Witnesses of the death get full suspicion at once.
-            foreach (var p in who2) { knowsTruth.Add((int)p.playerClientId); AddSuspicion(p, 1f); }
-            AddEvent($"You just got up where the real {who} died. {string.Join(" and ", who2.Take(3).Select(p => p.playerUsername))} saw {who} die, so they know you're not really {who}.",
+            foreach (var p in seenBy) { knowsTruth.Add((int)p.playerClientId); AddSuspicion(p, 1f); }
+            AddEvent($"You just got up where the real {who} died. {string.Join(" and ", seenBy.Take(3).Select(p => p.playerUsername))} saw {who} die, so they know you're not really {who}.",
                 decideNow: true);
             // look at the nearest witness right away
-            LookAtPlayer(who2.OrderBy(Dist).First(), 2f);
+            LookAtPlayer(seenBy.OrderBy(Dist).First(), 2f);
         }
         else
         {
@@ -516,14 +516,12 @@ internal sealed partial class MimicBrain : MonoBehaviour
         // look their way, even when it won't answer
         if (Dist(speaker) < 20f) GlanceAt(speaker);
         var lower = text.ToLowerInvariant();
-        // named is true when the text holds any entry of suspiciousWords. It doesn't mean this
-        // mimic's name was said.
-        var named = suspiciousWords.Any(lower.Contains);
+        var accused = suspiciousWords.Any(lower.Contains);
         var nameHit = NameTokens(Name).Any(lower.Contains);
         // Suspicion rises 0.3 when it was also named or the speaker is within 10 m, otherwise
         // 0.15.
-        if (named) AddSuspicion(speaker, nameHit || Dist(speaker) < 10f ? 0.3f : 0.15f);
-        HeardWarning(speaker, lower, named);
+        if (accused) AddSuspicion(speaker, nameHit || Dist(speaker) < 10f ? 0.3f : 0.15f);
+        HeardWarning(speaker, lower, accused);
 
         var who = speaker == Copied && !Renamed ? $"The real {speaker.playerUsername} (not you)" : speaker.playerUsername;
         AddEvent($"{who} said: \"{text}\"");

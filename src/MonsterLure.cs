@@ -102,13 +102,13 @@ internal static class MonsterLure
 		}
 
 		// Only Masked with crew nearby count.
-		float range2 = m is ForestGiantAI ? 30f : m is BlobAI ? 6f : 15f;
+		float noticeRange = m is ForestGiantAI ? 30f : m is BlobAI ? 6f : 15f;
 		Vector3 eye = m.eye != null ? m.eye.position : m.transform.position + Vector3.up;
 		foreach (MimicBrain mimic in MimicBrain.All)
 		{
 			if (mimic == null || mimic.Masked == null || mimic.Masked!.isEnemyDead
 				|| mimic.Masked!.isOutside != m.isOutside
-				|| Vector3.Distance(m.transform.position, mimic.transform.position) > range2
+				|| Vector3.Distance(m.transform.position, mimic.transform.position) > noticeRange
 				|| !mimic.HasCrewWithin(30f))
 			{
 				continue;
