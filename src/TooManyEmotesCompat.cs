@@ -82,23 +82,23 @@ internal static class TooManyEmotesCompat
 		}
 		try
 		{
-			Type type = AccessTools.TypeByName("TooManyEmotes.UnlockableEmote");
-			Type type2 = AccessTools.TypeByName("TooManyEmotes.EmoteController");
-			emoteName = AccessTools.Field(type, "emoteName");
-			requiresProp = AccessTools.Field(type, "requiresHeldProp");
-			loopable = AccessTools.Property(type, "loopable");
-			isPose = AccessTools.Field(type, "isPose");
-			perform = AccessTools.Method(type2, "PerformEmote");
-			stop = AccessTools.Method(type2, "StopPerformingEmote");
-			isPerforming = AccessTools.Field(type2, "isPerformingEmote");
-			performing = AccessTools.Field(type2, "performingEmote");
-			initialized = AccessTools.Field(type2, "initialized");
-			animatorField = AccessTools.Field(type2, "animator");
-			timeNormalized = AccessTools.Property(type2, "currentAnimationTimeNormalized");
+			Type emoteType = AccessTools.TypeByName("TooManyEmotes.UnlockableEmote");
+			Type controllerType = AccessTools.TypeByName("TooManyEmotes.EmoteController");
+			emoteName = AccessTools.Field(emoteType, "emoteName");
+			requiresProp = AccessTools.Field(emoteType, "requiresHeldProp");
+			loopable = AccessTools.Property(emoteType, "loopable");
+			isPose = AccessTools.Field(emoteType, "isPose");
+			perform = AccessTools.Method(controllerType, "PerformEmote");
+			stop = AccessTools.Method(controllerType, "StopPerformingEmote");
+			isPerforming = AccessTools.Field(controllerType, "isPerformingEmote");
+			performing = AccessTools.Field(controllerType, "performingEmote");
+			initialized = AccessTools.Field(controllerType, "initialized");
+			animatorField = AccessTools.Field(controllerType, "animator");
+			timeNormalized = AccessTools.Property(controllerType, "currentAnimationTimeNormalized");
 			allEmotes = AccessTools.Field(AccessTools.TypeByName("TooManyEmotes.EmotesManager"), "allUnlockableEmotes")?.GetValue(null) as IList;
 			maskedControllers = AccessTools.Field(AccessTools.TypeByName("TooManyEmotes.EmoteControllerMaskedEnemy"), "allMaskedEnemyEmoteControllers")?.GetValue(null) as IDictionary;
 			playerControllers = AccessTools.Field(AccessTools.TypeByName("TooManyEmotes.EmoteControllerPlayer"), "allPlayerEmoteControllers")?.GetValue(null) as IDictionary;
-			unlockedFor = AccessTools.Method(AccessTools.TypeByName("TooManyEmotes.SessionManager"), "GetUnlockedEmotes", new Type[1] { typeof(string) });
+			unlockedFor = AccessTools.Method(AccessTools.TypeByName("TooManyEmotes.SessionManager"), "GetUnlockedEmotes", new[] { typeof(string) });
 			// These four members are required. The rest may be null and are null-checked where
 			// they are used.
 			if (allEmotes == null || perform == null || stop == null || maskedControllers == null)
@@ -121,7 +121,7 @@ internal static class TooManyEmotesCompat
 	/// </summary>
 	private static string Simple(string name)
 	{
-		return string.Join("_", new string(name.ToLowerInvariant().Select((char c) => char.IsLetterOrDigit(c) ? c : ' ').ToArray()).Split((char[])null, StringSplitOptions.RemoveEmptyEntries));
+		return string.Join("_", new string(name.ToLowerInvariant().Select(c => char.IsLetterOrDigit(c) ? c : ' ').ToArray()).Split((char[])null, StringSplitOptions.RemoveEmptyEntries));
 	}
 
 	/// <summary>
@@ -138,16 +138,16 @@ internal static class TooManyEmotesCompat
 		List<string> list = new List<string>();
 		for (int i = 0; i < allEmotes.Count; i++)
 		{
-			object obj = allEmotes[i];
-			if (obj != null && (!(requiresProp?.GetValue(obj) is bool flag) || !flag))
+			object emote = allEmotes[i];
+			if (emote != null && requiresProp?.GetValue(emote) is not true)
 			{
-				string text = Simple(emoteName?.GetValue(obj) as string ?? "");
-				if (text.Length != 0 && text.Length <= 32 && !byName.ContainsKey(text) && !BetterEmotesCompat.EmoteNames.Contains(text))
+				string name = Simple(emoteName?.GetValue(emote) as string ?? "");
+				if (name.Length != 0 && name.Length <= 32 && !byName.ContainsKey(name) && !BetterEmotesCompat.EmoteNames.Contains(name))
 				{
 					// Stores the index into allEmotes, not into names, so Play and NameOf can
 					// index allEmotes directly.
-					byName[text] = i;
-					list.Add(text);
+					byName[name] = i;
+					list.Add(name);
 				}
 			}
 		}
@@ -165,20 +165,20 @@ internal static class TooManyEmotesCompat
 		{
 			return Array.Empty<string>();
 		}
-		IEnumerable<string> enumerable = names;
+		IEnumerable<string> offered = names;
 		try
 		{
-			if (unlockedFor?.Invoke(null, new object[1] { copied.playerUsername }) is IList list && list.Count > 0)
+			if (unlockedFor?.Invoke(null, new object[] { copied.playerUsername }) is IList list && list.Count > 0)
 			{
-				HashSet<string> unlocked = new HashSet<string>(list.Cast<object>().Select((object e) => Simple(emoteName?.GetValue(e) as string ?? "")));
+				HashSet<string> unlocked = new HashSet<string>(list.Cast<object>().Select(e => Simple(emoteName?.GetValue(e) as string ?? "")));
 				// ToArray forces the filtering to run inside the try.
-				enumerable = names.Where(unlocked.Contains).ToArray();
+				offered = names.Where(unlocked.Contains).ToArray();
 			}
 		}
 		catch (Exception)
 		{
 		}
-		return enumerable.OrderBy((string _) => UnityEngine.Random.value).Take(Offered);
+		return offered.OrderBy(_ => UnityEngine.Random.value).Take(Offered);
 	}
 
 	/// <summary>
@@ -197,12 +197,12 @@ internal static class TooManyEmotesCompat
 	internal static string NameOf(int number)
 	{
 		Index();
-		int num = number - Base;
-		if (allEmotes == null || num < 0 || num >= allEmotes.Count)
+		int index = number - Base;
+		if (allEmotes == null || index < 0 || index >= allEmotes.Count)
 		{
 			return null;
 		}
-		return Simple(emoteName?.GetValue(allEmotes[num]) as string ?? "");
+		return Simple(emoteName?.GetValue(allEmotes[index]) as string ?? "");
 	}
 
 	private static object ControllerOf(MaskedPlayerEnemy masked)
@@ -220,17 +220,17 @@ internal static class TooManyEmotesCompat
 
 	internal static void Play(MaskedPlayerEnemy masked, int number)
 	{
-		object obj = ControllerOf(masked);
-		int num = number - Base;
+		object controller = ControllerOf(masked);
+		int index = number - Base;
 		// ControllerOf is null whenever Look failed, so allEmotes is non-null once this check
 		// passes.
-		if (obj == null || num < 0 || num >= allEmotes.Count)
+		if (controller == null || index < 0 || index >= allEmotes.Count)
 		{
 			return;
 		}
 		try
 		{
-			perform.Invoke(obj, new object[3] { allEmotes[num], -1, false });
+			perform.Invoke(controller, new object[] { allEmotes[index], -1, false });
 		}
 		catch (Exception ex)
 		{
@@ -241,10 +241,10 @@ internal static class TooManyEmotesCompat
 
 	internal static void Stop(MaskedPlayerEnemy masked)
 	{
-		object obj = ControllerOf(masked);
-		if (obj != null && isPerforming?.GetValue(obj) is bool flag && flag)
+		object controller = ControllerOf(masked);
+		if (controller != null && isPerforming?.GetValue(controller) is true)
 		{
-			stop.Invoke(obj, null);
+			stop.Invoke(controller, null);
 		}
 	}
 
@@ -258,17 +258,17 @@ internal static class TooManyEmotesCompat
 		{
 			return null;
 		}
-		object obj = playerControllers[p];
-		if (isPerforming?.GetValue(obj) is not bool flag || !flag)
+		object controller = playerControllers[p];
+		if (isPerforming?.GetValue(controller) is not true)
 		{
 			return null;
 		}
-		object obj2 = performing?.GetValue(obj);
-		if (obj2 == null)
+		object emote = performing?.GetValue(controller);
+		if (emote == null)
 		{
 			return null;
 		}
-		return Simple(emoteName?.GetValue(obj2) as string ?? "");
+		return Simple(emoteName?.GetValue(emote) as string ?? "");
 	}
 
 	/// <summary>
@@ -283,11 +283,11 @@ internal static class TooManyEmotesCompat
 		}
 		try
 		{
-			Type type = AccessTools.TypeByName("TooManyEmotes.Patches.MaskedEnemyPatcher");
-			Type type2 = AccessTools.TypeByName("TooManyEmotes.EmoteControllerMaskedEnemy");
-			harmony.Patch(AccessTools.Method(type, "OnUpdate"), Hook("NoRandomEmotes"));
-			harmony.Patch(AccessTools.Method(type2, "CanPerformEmote"), Hook("CanEmote"));
-			harmony.Patch(AccessTools.Method(type2, "CheckIfShouldStopEmoting"), Hook("ShouldStop"));
+			Type patcherType = AccessTools.TypeByName("TooManyEmotes.Patches.MaskedEnemyPatcher");
+			Type controllerType = AccessTools.TypeByName("TooManyEmotes.EmoteControllerMaskedEnemy");
+			harmony.Patch(AccessTools.Method(patcherType, "OnUpdate"), Hook("NoRandomEmotes"));
+			harmony.Patch(AccessTools.Method(controllerType, "CanPerformEmote"), Hook("CanEmote"));
+			harmony.Patch(AccessTools.Method(controllerType, "CheckIfShouldStopEmoting"), Hook("ShouldStop"));
 			Plugin.Log.LogInfo($"TooManyEmotes support on ({allEmotes.Count} emotes)");
 		}
 		catch (Exception ex)
@@ -306,7 +306,7 @@ internal static class TooManyEmotesCompat
 
 	private static MimicDisguise DisguiseOf(object controller)
 	{
-		if (!(controller is Component component))
+		if (controller is not Component component)
 		{
 			return null;
 		}
@@ -321,7 +321,7 @@ internal static class TooManyEmotesCompat
 	{
 		if (__args.Length != 0 && __args[0] is MaskedPlayerEnemy masked)
 		{
-			return !(MimicDisguise.Of(masked) != null);
+			return MimicDisguise.Of(masked) == null;
 		}
 		return true;
 	}
@@ -333,40 +333,40 @@ internal static class TooManyEmotesCompat
 	/// </summary>
 	private static bool CanEmote(object __instance, ref bool __result)
 	{
-		MimicDisguise mimicDisguise = DisguiseOf(__instance);
-		if (mimicDisguise == null)
+		MimicDisguise disguise = DisguiseOf(__instance);
+		if (disguise == null)
 		{
 			return true;
 		}
 		Animator animator = animatorField?.GetValue(__instance) as Animator;
-		__result = initialized?.GetValue(__instance) is bool && (bool)initialized.GetValue(__instance) && animator != null && ((Behaviour)animator).enabled && !((EnemyAI)mimicDisguise.Masked).isEnemyDead && !mimicDisguise.Masked.inKillAnimation;
+		__result = initialized?.GetValue(__instance) is true && animator != null && animator.enabled && !disguise.Masked.isEnemyDead && !disguise.Masked.inKillAnimation;
 		return false;
 	}
 
 	private static bool ShouldStop(object __instance, ref bool __result)
 	{
-		MimicDisguise mimicDisguise = DisguiseOf(__instance);
-		if (mimicDisguise == null)
+		MimicDisguise disguise = DisguiseOf(__instance);
+		if (disguise == null)
 		{
 			return true;
 		}
 		// If no emote is playing, there is nothing to stop.
-		if (isPerforming?.GetValue(__instance) is not bool flag || !flag)
+		if (isPerforming?.GetValue(__instance) is not true)
 		{
 			__result = false;
 			return false;
 		}
-		bool flag2 = false;
-		object obj = performing?.GetValue(__instance);
+		bool finished = false;
+		object emote = performing?.GetValue(__instance);
 		// Only a one-shot emote (neither loopable nor a pose) counts as finished, and only once
 		// its normalized time reaches 1.
-		if (obj != null && loopable?.GetValue(obj) is bool flag3 && !flag3 && isPose?.GetValue(obj) is bool flag4 && !flag4 && timeNormalized?.GetValue(__instance) is float num)
+		if (emote != null && loopable?.GetValue(emote) is false && isPose?.GetValue(emote) is false && timeNormalized?.GetValue(__instance) is float time)
 		{
-			flag2 = num >= 1f;
+			finished = time >= 1f;
 		}
 		// The emote also stops when the Masked dies or starts a kill, or when its state no longer
 		// names a TooManyEmotes emote.
-		__result = obj == null || flag2 || ((EnemyAI)mimicDisguise.Masked).isEnemyDead || mimicDisguise.Masked.inKillAnimation || mimicDisguise.State.Emote < Base;
+		__result = emote == null || finished || disguise.Masked.isEnemyDead || disguise.Masked.inKillAnimation || disguise.State.Emote < Base;
 		return false;
 	}
 }
