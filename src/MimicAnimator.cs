@@ -391,9 +391,9 @@ namespace PlayerMimics
 
             holdWeight = Mathf.Lerp(holdWeight, held != null ? 1 : 0, 25 * dt);
             SetLayerWeight("HoldingItemsRightHand", holdWeight);
-            // holdWeight stays within 0..1, so for one-handed items this gives 1 - holdWeight. For
-            // example, 0.8 on the right-hand layer gives 0.2 here.
-            SetLayerWeight("HoldingItemsBothHands", held == null || held.itemProperties.twoHandedAnimation ? holdWeight : Mathf.Abs(holdWeight - 1));
+            // For one-handed items the two-handed layer takes the rest: 0.8 on the right-hand layer
+            // gives 0.2 here.
+            SetLayerWeight("HoldingItemsBothHands", held == null || held.itemProperties.twoHandedAnimation ? holdWeight : 1 - holdWeight);
             SetLayerWeight("SpecialAnimations", 0);
 
             foreach (var arm in armRigs)

@@ -38,9 +38,8 @@ namespace PlayerMimics
             // Fallback order: forced behaviour, then the requested one, then Follow when the
             // action string parsed to nothing.
             Behaviour next = overrideAction ?? requested ?? Behaviour.Follow;
-            string refusal;
-            // The refusal text is not used here; a refused Attack simply becomes Follow.
-            if (next == Behaviour.Attack && !CanAttack(out refusal)) next = Behaviour.Follow;
+            // A refused Attack simply becomes Follow.
+            if (next == Behaviour.Attack && !CanAttack(out _)) next = Behaviour.Follow;
             PlayerControllerB target = wantedTarget;
             // Fleeing beats even a forced behaviour, while hunting a knower yields to one.
             if (Fleeing)
@@ -122,8 +121,7 @@ namespace PlayerMimics
         {
             PlayerControllerB nearest = Nearest();
             if (Fleeing || IsTask(Current)) return;             // fleeing or busy with an errand: keep going
-            string refusal;
-            bool allowAttack = CanAttack(out refusal);
+            bool allowAttack = CanAttack(out string refusal);
             // Attack only when the nearest player is under 20 m away and every other living
             // player, the copied one aside, is over 20 m from them, and then only on a 35% roll.
             if (allowAttack && nearest != null && Dist(nearest) < 20f && AlivePlayers().All(o => o == nearest || o == Copied || Vector3.Distance(o.transform.position, nearest.transform.position) > 20f) && UnityEngine.Random.value < 0.35f)

@@ -262,9 +262,9 @@ internal sealed partial class MimicBrain : MonoBehaviour
     /// leaving with anyone alive aboard.
     /// </summary>
     private bool WantsInShip(StartOfRound round) =>
-        Current == Behaviour.GoToShip ? true
-        : Target != null && Target.isInHangarShipRoom ? true
-        : round.shipIsLeaving && AlivePlayers().Any(p => p.isInHangarShipRoom);
+        Current == Behaviour.GoToShip
+        || (Target != null && Target.isInHangarShipRoom)
+        || (round.shipIsLeaving && AlivePlayers().Any(p => p.isInHangarShipRoom));
 
     /// <summary>Монстр выбрал цель среди игроков и движется к ней.</summary>
     private static bool Hunting(EnemyAI e) => e.targetPlayer != null && e.movingTowardsTargetPlayer;

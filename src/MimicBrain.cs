@@ -159,10 +159,7 @@ internal sealed partial class MimicBrain : MonoBehaviour
         // AloneLongEnough needs 6 unbroken seconds with the same player.
         if (alone != aloneWith) { aloneWith = alone; aloneSince = alone != null ? Time.time : -1f; }
         if (alone == null || !AloneLongEnough || Cfg.NoAttack.Value || Cfg.Aggression.Value <= 0f) return;
-        switch (Current)
-        {
-            case Behaviour.Attack or Behaviour.Flee: return;
-        }
+        if (Current is Behaviour.Attack or Behaviour.Flee) return;
         if (Fleeing || IsTask(Current) || Masked.inSpecialAnimation) return;
         if (Time.time < nextAmbushRoll) return;
         // At most one roll per second. Attack can push this 15 s out when the target is witnessed.
