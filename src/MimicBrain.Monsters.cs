@@ -15,18 +15,18 @@ internal sealed partial class MimicBrain : MonoBehaviour
     {
         "mimic", "masked", "fake", "impostor", "imposter", "monster", "not real",
         "are you real", "prove", "is that you", "not you", "who are you", "that's not", "thats not", "sus",
-        // могут пытаться подтвердить что я настоящий
+        // players may try to confirm that it is real
         "you're real", "youre real", "you are real", "totally real", "very real", "don't have to tell me", "dont have to tell me", "suspicious",
-        // по-немецки
+        // in German
         "bist du echt", "du bist echt"
     };
 
     private static readonly string[] warningWords =
     {
         "stay away", "get away", "go away", "back off", "don't come", "dont come", "leave me alone", "it's following", "its following",
-        // преследование и очередь
+        // being followed, and who goes first
         "following me", "chasing me", "other way", "go first", "you first", "walk in front", "in front of me", "go ahead",
-        // по-немецки
+        // in German
         "bleib weg", "geh weg", "hau ab", "lauf weg", "renn weg", "verfolgt mich", "komm nicht", "lass mich", "andere richtung", "geh vor", "du zuerst"
     };
 
@@ -95,7 +95,7 @@ internal sealed partial class MimicBrain : MonoBehaviour
             case FleeStyle.BackAway:
                 faceLookWhileMoving = true;
                 speedCap = Cfg.WalkSpeed.Value * 0.6f;
-                // лицом к монстру, только если мимик ещё не смотрит в другую точку
+                // faces the monster, unless the mimic already looks at another point
                 if (fleeMonster != null && lookPoint == null) LookAtPoint(MonsterPoint(fleeMonster), 1.5f);
                 break;
             case FleeStyle.Sneak:
@@ -143,7 +143,7 @@ internal sealed partial class MimicBrain : MonoBehaviour
                 // Needs a dot product of at least 0.2, which means within about 78 degrees of
                 // straight away.
                 if (alignment < 0.2f) continue;
-                // подальше от угрозы, в сторону от неё, не слишком далеко и поближе к своим
+                // far from the threat, away from it, not too far off, and close to the crew
                 float score = fromDanger + alignment * 10f - distance * 0.3f + Random.Range(-3f, 3f);
                 if (crew.Count > 0) score -= crew.Min(c => Vector3.Distance(c, point)) * 0.2f;
                 if (score > bestScore) { bestScore = score; best = point; }
@@ -266,7 +266,7 @@ internal sealed partial class MimicBrain : MonoBehaviour
         || (Target != null && Target.isInHangarShipRoom)
         || (round.shipIsLeaving && AlivePlayers().Any(p => p.isInHangarShipRoom));
 
-    /// <summary>Монстр выбрал цель среди игроков и движется к ней.</summary>
+    /// <summary>The monster has picked a player as its target and moves toward them.</summary>
     private static bool Hunting(EnemyAI e) => e.targetPlayer != null && e.movingTowardsTargetPlayer;
 
     private static Danger Judge(EnemyAI e)
@@ -416,7 +416,7 @@ internal sealed partial class MimicBrain : MonoBehaviour
         }
         // No reaction during an attack lunge.
         if (best == null || (Current == Behaviour.Attack && lunging)) return;
-        // реакция с небольшой задержкой, а не мгновенно
+        // reacts after a short delay, not at once
         if (!Fleeing || fleeMonster != best)
         {
             // The delay is kept per monster and reused until more than 8 s have passed since its
