@@ -243,7 +243,7 @@ internal sealed partial class MimicBrain : MonoBehaviour
         && !item.isHeld && !item.isHeldByEnemy && !item.isPocketed && !item.heldByPlayerOnServer
         && item.parentObject == null
         && item.NetworkObject != null && item.NetworkObject.IsSpawned
-        && item is not RagdollGrabbableObject                                       // the Knower is dealt with
+        && item is not RagdollGrabbableObject                                       // a body is not loot
         // not one lying on the company desk
         && (item.transform.parent == null || item.transform.parent.GetComponentInParent<DepositItemsDesk>() == null);
 

@@ -158,8 +158,6 @@ internal sealed partial class MimicBrain : MonoBehaviour
 
     internal bool HasCrewWithin(float range) => Crew(range).Any();
 
-    internal Vector3 HeadPoint => Head;
-
     internal void OnMonsterClose(EnemyAI e)
     {
         string what = Judge(e).Name;

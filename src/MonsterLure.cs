@@ -114,7 +114,7 @@ internal static class MonsterLure
 				continue;
 			}
 			// Only a Masked in plain sight draws a monster.
-			if (Physics.Linecast(eye, mimic.HeadPoint, StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore))
+			if (Physics.Linecast(eye, mimic.Head, StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore))
 			{
 				continue;
 			}
